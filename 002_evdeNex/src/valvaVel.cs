@@ -1,0 +1,172 @@
+using System;
+using System.Collections.ObjectModel;
+using Microsoft.Win32;
+using System.Windows.Forms;
+using System.IO.Ports;
+
+namespace evdeNex
+{
+    public class valvaVel
+    {
+        private string VID = "2047";
+        private string PID { get; set; }
+
+        public string PortName
+        {
+            get { return serPort.PortName; }
+            set { serPort.PortName = value; }
+        }
+        public bool IsOpen
+        {
+            get { return serPort.IsOpen; }
+        }
+
+        public SerialPort serPort = new SerialPort();
+
+        public valvaVel(string pid)
+        {
+            PID = pid;
+            // The port is chosen when the object is built, so a device plugged in later needs
+            // another AllocateDefaultPort call.
+            AllocateDefaultPort();
+        }
+
+        public valvaVel()
+            :this("00a1")
+        {
+        }
+        //检查注册表信息中符合输入pid的串口       
+        public bool AllocateDefaultPort()
+        {
+            Collection<string> ss = GetActivePorts();
+            if (ss.Count > 0)
+            {
+                serPort.PortName = ss[0];
+                return true;
+            }
+            else
+            {
+                // "NoPort" marks the state where no port was found, so Open will fail until a port
+                // is set.
+                serPort.PortName = "NoPort";
+                return false;
+            }
+        }
+
+        //打开串口
+        public bool Open()
+        {
+            try
+            {
+                serPort.Open();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+        //关闭串口
+        public bool Close()
+        {
+            try
+            {
+                serPort.Close();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        //写串口
+        public string Write(string cmd, out bool sucess)
+        {
+            try
+            {
+                string ss = string.Empty;
+                // WriteLine adds the NewLine text after the added "\n", so two line endings are
+                // sent.
+                serPort.WriteLine(cmd + "\n");
+                int j = 0;
+                // Polls every 5 ms for up to about 10000 tries; the first non-empty chunk is
+                // returned, so a reply sent in pieces may be cut short.
+                while (ss.Length == 0)
+                {
+                    if (j > 10000)
+                    {
+                        break;
+                    }
+                    System.Threading.Thread.Sleep(5);
+                    ss = serPort.ReadExisting();
+                    j++;
+                }
+                System.Threading.Thread.Sleep(5);
+                sucess = true;
+                return ss;
+            }
+            catch (Exception ex)
+            {
+                // Any failure shows a modal message box, so this blocks the calling thread until
+                // the user closes it.
+                MessageBox.Show(ex.ToString(), "Fail To Write Usb Port", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                sucess = false;
+                return "Fail To Write Usb Port";
+            }
+        }
+
+        public Collection<string> GetActivePorts()
+        {
+            string[] ss = SerialPort.GetPortNames();
+            Collection<string> output = new Collection<string>();
+
+            for (int i = 0; i < ss.Length; i++)
+            {
+                if (CheckPort(ss[i]))
+                {
+                    output.Add(ss[i]);
+                }
+            }
+            return output;
+        }
+        public bool CheckPort(string portname)
+        {
+            bool port = false;
+            RegistryKey keys;
+            int portStart = 0;
+            int portEnd = 0;
+            string str = "VID_" + VID + "&PID_" + PID;
+            try
+            {
+                keys = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + str);
+                if (keys == null)
+                {
+                    return false;
+                }
+                string[] subKeyNames = keys.GetSubKeyNames();
+                foreach (string name in subKeyNames)
+                {
+                    // The device key is opened again for each subkey, since keys was replaced by
+                    // the subkey on the last pass.
+                    keys = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + str);
+                    keys = keys.OpenSubKey(name);
+                    // The port name is the text inside the last pair of brackets in FriendlyName,
+                    // for example "USB Serial (COM5)" gives "COM5".
+                    string FriendlyName = keys.GetValue("FriendlyName").ToString();
+                    portStart = FriendlyName.LastIndexOf('(') + 1;
+                    portEnd = FriendlyName.LastIndexOf(')');
+                    if (FriendlyName.Substring(portStart, portEnd - portStart) == portname)
+                    {
+                        port = true;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+
+            }
+            return port;
+        }
+    }
+}
