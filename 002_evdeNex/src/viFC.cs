@@ -36,7 +36,7 @@ namespace evdeNex
             freq = "0";
             switch (FcMode)
             {
-                case evdeNex.FcMode._53181:
+                case FcMode._53181:
                     return instr.Read("FETCH:FREQ?", out freq);
                 case FcMode._53230:
                     return instr.Read("MEASure:FREQuency? (@3) ", out freq);

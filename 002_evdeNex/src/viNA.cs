@@ -18,7 +18,7 @@ namespace evdeNex
 
         public viNA()
         {
-            this.NaModel = evdeNex.NaModel.PNA;
+            this.NaModel = NaModel.PNA;
             Fstart = 1000;
             Fstop = 2000;
         }
@@ -47,7 +47,7 @@ namespace evdeNex
             trace = null;
             switch (this.NaModel)
             {
-                case evdeNex.NaModel.PNA:
+                case NaModel.PNA:
                     // Swapped byte order and 32-bit floats must be set before the data query so
                     // GetPnaTrace32 can decode the block.
                     if (instr.Write("FORM:BORD SWAP") < 0)
@@ -76,7 +76,7 @@ namespace evdeNex
             buffer = null;
             switch (this.NaModel)
             {
-                case evdeNex.NaModel.PNA:
+                case NaModel.PNA:
                     // The ? sits after the quoted name here, unlike in GetFile, and the file is
                     // not deleted afterwards.
                     if (this.instr.Write("MMEM:TRAN '" + source + "'?") < 0)
@@ -101,7 +101,7 @@ namespace evdeNex
             buffer = null;
             switch (this.NaModel)
             {
-                case evdeNex.NaModel.PNA:
+                case NaModel.PNA:
                     if (this.instr.Write("MMEM:TRAN? '" + source + "'") < 0)
                         return this.ErrorCode;
                     if (this.instr.GetPnaFile(out buffer) < 0)
@@ -133,7 +133,7 @@ namespace evdeNex
             stream = null;
             switch (this.NaModel)
             {
-                case evdeNex.NaModel.PNA:
+                case NaModel.PNA:
                     if (instr.Write("HCOPY:FILE '" + source + "'") < 0)
                         return this.ErrorCode;
                     // The hard copy must be finished before transfer, so *WAI and ESR are summed
@@ -153,7 +153,7 @@ namespace evdeNex
         {
             switch (this.NaModel)
             {
-                case evdeNex.NaModel.PNA:
+                case NaModel.PNA:
                     if (instr.Write("MMEM:STOR:CSAR '" + filename + "'") < 0)
                         return this.ErrorCode;
                     return instr.Write("*wai")+ESR();
@@ -165,7 +165,7 @@ namespace evdeNex
         {
             switch (this.NaModel)
             {
-                case evdeNex.NaModel.PNA:
+                case NaModel.PNA:
                     return instr.Write("mmemory:load:state '" + filename + "'");
             }
             return ErrorCode;
@@ -176,7 +176,7 @@ namespace evdeNex
             int _index = 0;
             switch (this.NaModel)
             {
-                case evdeNex.NaModel.PNA:
+                case NaModel.PNA:
                     String buff;
                     if (instr.Read("CALC:PAR:CAT?", out buff) < 0)
                         return ErrorCode;

@@ -151,7 +151,7 @@ namespace evdeNex
         {
             switch (this.SaModel)
             {
-                case evdeNex.SaModel.E4406:
+                case SaModel.E4406:
                     return instr.Write("SENSe:SPECtrum:BANDwidth " + rbw.ToString() + " Hz");
                 case SaModel.PXA:
                     return instr.Write("SENS:BAND:RES " + rbw.ToString() + " Hz");
@@ -163,7 +163,7 @@ namespace evdeNex
         {
             switch (this.SaModel)
             {
-                case evdeNex.SaModel.E4406:
+                case SaModel.E4406:
                     // E4406 has no video bandwidth setting here, so the call does nothing and
                     // reports success.
                     return 0;
@@ -202,7 +202,7 @@ namespace evdeNex
         {
             switch (this.SaModel)
             {
-                case evdeNex.SaModel.E4406:
+                case SaModel.E4406:
                     // E4406 takes the marker position as a bare number with an e6 suffix, so freq
                     // stays in MHz.
                     return instr.Write("CALC:SPEC:MARK:X " + freq.ToString() + "e6");
@@ -289,7 +289,7 @@ namespace evdeNex
         {
             switch (this.SaModel)
             {
-                case evdeNex.SaModel.PXA:
+                case SaModel.PXA:
                     return this.instr.Write("INST:SEL PNOISE");
             }
             return 0;
@@ -299,7 +299,7 @@ namespace evdeNex
         {
             switch (this.SaModel)
             {
-                case evdeNex.SaModel.PXA:
+                case SaModel.PXA:
                     return this.instr.Write("INST:SEL SA");
             }
             return 0;
@@ -309,9 +309,9 @@ namespace evdeNex
         {
             switch (this.SaModel)
             {
-                case evdeNex.SaModel.E4406:
+                case SaModel.E4406:
                     return instr.Write("CALC:SPEC:MARK1:FUNC OFF");
-                case evdeNex.SaModel.PXA:
+                case SaModel.PXA:
                     return instr.Write("CALC:MARK:FUNC OFF");
             }
             return 0;
@@ -321,9 +321,9 @@ namespace evdeNex
         {
             switch (this.SaModel)
             {
-                case evdeNex.SaModel.E4406:
+                case SaModel.E4406:
                     return instr.Write("CALC:SPEC:MARK1:FUNC Noise");
-                case evdeNex.SaModel.PXA:
+                case SaModel.PXA:
                     return instr.Write("CALC:MARK:FUNC NOIS");
             }
             return 0;
@@ -346,7 +346,7 @@ namespace evdeNex
                     if (this.instr.GetEsaTrace32(out _data) < 0)
                         return ErrorCode;
                     break;
-                case evdeNex.SaModel.PXA:
+                case SaModel.PXA:
                     if (instr.Write("FORMat:BORDer  SWAPped") < 0)
                         return this.ErrorCode;
                     if (instr.Write("FORMat:DATA  REAL,32") < 0)
@@ -375,7 +375,7 @@ namespace evdeNex
                     if (this.instr.GetEsaTrace32(out _data, offset) < 0)
                         return this.ErrorCode;
                     break;
-                case evdeNex.SaModel.PXA:
+                case SaModel.PXA:
                     if (instr.Write("FORMat:BORDer  SWAPped") < 0)
                         return this.ErrorCode;
                     if (instr.Write("FORMat:DATA  REAL,32") < 0)
@@ -396,7 +396,7 @@ namespace evdeNex
             stream = null;
             switch (this.SaModel)
             {
-                case evdeNex.SaModel.PXA:
+                case SaModel.PXA:
                     // The screenshot is first stored to a file on the analyzer, then waited for,
                     // read back, and deleted.
                     if (instr.Write("MMEM:STOR:SCR '" + source + "'") < 0)
