@@ -14,7 +14,7 @@
 #define QMC_VALUES 65536
 
 static const char serial[] = "SG-0001";
-static const char *idn[3] = { "SG6000", "A1B2C3D4E5F6", "FW1.02-HW3.04-" };
+static const char *idn[3] = { "SG6000", "A1B2C3D4E5F6", "V1.02-2026-1214" };
 
 static uint32_t regs[256];
 static uint8_t *tf, *ddr, *alc;
@@ -262,7 +262,7 @@ static void mcu(const uint8_t *c)
             staged[staged_count++] = (int16_t)(c[1] | c[2] << 8);
         reply = answer(staged_count);
         break;
-    case 0xA8:
+    case 0x28:
         if (alc_address + PAGE <= ALC_BYTES) {
             memcpy(alc + alc_address, staged, PAGE);
             reply = answer(1);
@@ -278,7 +278,7 @@ static void mcu(const uint8_t *c)
         staged[c[1]] = (int16_t)(c[2] | c[3] << 8);
         reply = answer(c[1] + 1);
         break;
-    case 0xAB:
+    case 0x2B:
         memcpy(qmc + c[1] * 256, staged, PAGE);
         memset(staged, 0, PAGE);
         reply = answer(1);

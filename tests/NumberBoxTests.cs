@@ -3,8 +3,6 @@ using System.Windows.Forms;
 using RalvaVex.wsControls;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class NumberBoxTests
 {
     // Keys, wheel and focus reach NumberBox through its own event handlers, as from the user.

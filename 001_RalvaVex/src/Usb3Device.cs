@@ -342,10 +342,10 @@ namespace RalvaVex
 
         public Boolean Open(Boolean checkTF)
         {
-            // The result of Open is always reported as true, even after a failed open.
             if (!Open(Handel, checkTF))
             {
                 MessageBox.Show("Unable To Open Device", "USB Device Fail", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
             return true;
         }
