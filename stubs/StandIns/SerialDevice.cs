@@ -39,6 +39,7 @@ namespace StandIns
             if (!socat.HasExited)
                 socat.Kill();
             socat.WaitForExit();
+            File.Delete(PortName);
         }
     }
 }
