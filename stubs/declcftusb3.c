@@ -21,10 +21,10 @@ static uint8_t *tf, *ddr, *alc;
 static int16_t qmc[QMC_VALUES], staged[256];
 static int staged_count;
 static uint32_t alc_address;
-static uint32_t freq_low, freq_high, dac_clock;
+static uint32_t freq_low, freq_high;
 static int16_t power;
-static uint8_t rf, mod, ext_ref, dac_inx, wfm_index, dac_running;
-static uint32_t dsa, vca0, vca1, wfm_ofs, qmc_ofs, ovp;
+static uint8_t rf, mod, ext_ref;
+static uint32_t ovp;
 static int clock_chunk;
 static uint32_t reply;
 
@@ -161,7 +161,6 @@ int DacStart(void *h, uint32_t start, uint32_t stop, uint8_t *msg)
 {
     if (!board(h) || stop < start || (uint64_t)stop * 8 >= DDR_BYTES)
         return 0;
-    dac_running = 1;
     memcpy(msg, "ACK", 4);
     return 1;
 }
@@ -170,7 +169,6 @@ int DacStop(void *h, uint8_t *msg)
 {
     if (!board(h))
         return 0;
-    dac_running = 0;
     memcpy(msg, "STOP", 4);
     return 1;
 }
@@ -202,7 +200,6 @@ static int builtin(void *h, uint8_t index)
         memcpy(ddr + 4 * n, &i, 2);
         memcpy(ddr + 4 * n + 2, &q, 2);
     }
-    wfm_index = index;
     return 1;
 }
 
@@ -213,8 +210,7 @@ int Write_Wavwform3(void *h) { return builtin(h, 3); }
 static void mcu(const uint8_t *c)
 {
     uint32_t value = bytes3(c);
-    if (clock_chunk) {
-        dac_clock |= (uint32_t)c[0] << 16 | (uint32_t)c[1] << 24;
+    if (clock_chunk) { /* the clock's upper bytes */
         clock_chunk = 0;
         reply = answer(0);
         return;
@@ -237,11 +233,8 @@ static void mcu(const uint8_t *c)
     case 0x97: mod = c[1] != 0; reply = answer(mod); break;
     case 0x19: ext_ref = c[1] != 0; reply = answer(ext_ref); break;
     case 0x1D: reply = answer(rf | mod << 8 | (uint32_t)ext_ref << 16); break;
-    case 0x23: dsa = value; reply = answer(value); break;
-    case 0x24: vca0 = value; reply = answer(value); break;
-    case 0x25: vca1 = value; reply = answer(value); break;
-    case 0x2F: wfm_ofs = value; reply = answer(value); break;
-    case 0x30: qmc_ofs = value; reply = answer(value); break;
+    case 0x23: case 0x24: case 0x25: /* DSA, VCA0, VCA1 */
+    case 0x2F: case 0x30: reply = answer(value); break; /* power offsets */
     case 0x31: reply = answer(ovp); break;
     case 0x2D: {
         const char *text = c[1] < 3 ? idn[c[1]] : "";
@@ -285,8 +278,6 @@ static void mcu(const uint8_t *c)
         break;
     case 0x2C: reply = answer((uint16_t)qmc[c[1] | c[2] << 8]); break;
     case 0x92:
-        dac_inx = c[1];
-        dac_clock = c[2] | c[3] << 8;
         clock_chunk = 1;
         reply = answer(0);
         break;

@@ -31,17 +31,17 @@ class BenchPanel : GrayForm
             if (meter.Open() < 0)
                 reading.Text = "No power meter at " + args[0];
         }
-        frequency.NumberChanged += (s, e) => Apply();
-        power.NumberChanged += (s, e) => Apply();
-        rf.Click += (s, e) => { board.OUTPUT = !board.OUTPUT; Apply(); };
-        Apply();
-    }
-
-    void Apply()
-    {
+        frequency.NumberChanged += (s, e) => { board.SetFrequency((ulong)frequency.Number); ReadBack(); };
+        power.NumberChanged += (s, e) => { board.SetPower((int)(power.Number * 100)); ReadBack(); };
+        rf.Click += (s, e) => { board.OUTPUT = !board.OUTPUT; board.SetOutput(); ReadBack(); };
         board.SetFrequency((ulong)frequency.Number);
         board.SetPower((int)(power.Number * 100));
         board.SetOutput();
+        ReadBack();
+    }
+
+    void ReadBack()
+    {
         ulong f;
         int p;
         bool on, mod, ext;
