@@ -190,7 +190,7 @@ public class InstrumentTests
             Assert.Equal(0, sg.SetCustomNoise(3.84m));
             Assert.Equal(0, sg.SetTwoTone(2));
             sg.SGMode = SGMode.PSG;
-            Assert.Equal(0, sg.SetTwoTone(5));
+            Assert.Equal(0, sg.SetTwoTone(0.5m));
             AssertSent(instrument, "FREQuency 1000 MHz", "POW:AMPL -10.5 dBm", "OUTP:STAT ON", "OUTP:STAT OFF", "OUTP:MOD:STAT ON",
                 "source:radio:awgn:arb:bwidth 3.84e6", "source:radio:awgn:arb:length 1000", "source:radio:awgn:arb:seed fixed",
                 "source:radio:awgn:arb:state on", "*WAI", "*ESR?",
@@ -198,7 +198,7 @@ public class InstrumentTests
                 "RADio:CUSTom:SRATe 3.84e6", "RAD:CUST ON", "*WAI", "*ESR?",
                 "RAD:MTON:ARB:SET:TABL:PHAS:INIT FIX", "RAD:MTON:ARB:SET:TABL:FSP 2MHz", "RAD:MTON:ARB:SET:TABL:NTON 2",
                 "RAD:MTON:ARB:STAT ON", "*WAI", "*ESR?",
-                "RAD:TTON:ARB ON", "RAD:TTON:ARB:ALIG CENT", "RAD:TTON:ARB:FSP 1MHz", "RADio:TTONe:ARB:APPLy", "*ESR?");
+                "RAD:TTON:ARB ON", "RAD:TTON:ARB:ALIG CENT", "RAD:TTON:ARB:FSP 0.5MHz", "RADio:TTONe:ARB:APPLy", "*ESR?");
         }
     }
 
@@ -210,7 +210,7 @@ public class InstrumentTests
             byte[] file = Enumerable.Range(0, 300).Select(i => (byte)(i * 3)).ToArray();
             instrument.Reply("*ESR?", "0");
             instrument.ReplyFloats("CALC:DATA? FDATA", 0.5f, -1.25f);
-            instrument.ReplyBlock("MMEM:TRAN 'a.csa'?", file);
+            instrument.ReplyBlock("MMEM:TRAN? 'a.csa'", file);
             instrument.ReplyBlock("MMEM:TRAN? 'st.csa'", file.Reverse().ToArray());
             instrument.ReplyBlock("MMEM:TRAN? 'p.png'", file.Take(10).ToArray());
             instrument.Reply("CALC:PAR:CAT?", "\"CH1_S11_1,S11,CH1_S21_2,S21\"");
@@ -234,7 +234,7 @@ public class InstrumentTests
             Assert.Equal(file.Take(10), ((MemoryStream)stream).ToArray());
             Assert.Equal(0, na.ParmSelect());
             AssertSent(instrument, "INITiate:CONTinuous OFF", "INITiate:IMMediate;*wai", "*ESR?", "INITiate:CONTinuous ON",
-                "FORM:BORD SWAP", "FORM:DATA REAL,32", "CALC:DATA? FDATA", "MMEM:TRAN 'a.csa'?", "MMEM:DEL 'a.csa'",
+                "FORM:BORD SWAP", "FORM:DATA REAL,32", "CALC:DATA? FDATA", "MMEM:TRAN? 'a.csa'", "MMEM:DEL 'a.csa'",
                 "mmemory:load:state 'st'", "MMEM:STOR:CSAR 'st'", "*wai", "*ESR?", "MMEM:TRAN? 'st.csa'", "MMEM:DEL 'st.csa'",
                 "HCOPY:FILE 'p.png'", "HCOPY:FILE 'p.png'", "*wai", "*ESR?", "MMEM:TRAN? 'p.png'", "MMEM:DEL 'p.png'",
                 "CALC:PAR:CAT?", "CALCulate:PARameter:SELect CH1_S11_1");

@@ -77,9 +77,8 @@ namespace evdeNex
             switch (this.NaModel)
             {
                 case NaModel.PNA:
-                    // The ? sits after the quoted name here, unlike in GetFile, and the file is
-                    // not deleted afterwards.
-                    if (this.instr.Write("MMEM:TRAN '" + source + "'?") < 0)
+                    // Unlike GetFile, the file is not deleted afterwards.
+                    if (this.instr.Write("MMEM:TRAN? '" + source + "'") < 0)
                         return this.ErrorCode;
                     return this.instr.GetPnaFile(out buffer);
             }

@@ -122,8 +122,7 @@ namespace evdeNex
         
         public virtual int SetTwoTone(Decimal space)
         {
-            // The PSG branch always uses 1 MHz spacing and ignores space; the ESG branch uses
-            // space in MHz.
+            // Both branches use space in MHz.
             switch (this.SGMode)
             {
                 case SGMode.PSG:
@@ -131,7 +130,7 @@ namespace evdeNex
                         return this.ErrorCode;
                     if (this.instr.Write("RAD:TTON:ARB:ALIG CENT") < 0)
                         return this.ErrorCode;
-                    if (this.instr.Write("RAD:TTON:ARB:FSP 1MHz") < 0)
+                    if (this.instr.Write("RAD:TTON:ARB:FSP " + space.ToString() + "MHz") < 0)
                         return this.ErrorCode;
                     if (this.instr.Write("RADio:TTONe:ARB:APPLy") < 0)
                         return this.ErrorCode;
