@@ -24,7 +24,6 @@ static uint32_t alc_address;
 static uint32_t freq_low, freq_high;
 static int16_t power;
 static uint8_t rf, mod, ext_ref;
-static uint32_t ovp;
 static int clock_chunk;
 static uint32_t reply;
 
@@ -235,7 +234,7 @@ static void mcu(const uint8_t *c)
     case 0x1D: reply = answer(rf | mod << 8 | (uint32_t)ext_ref << 16); break;
     case 0x23: case 0x24: case 0x25: /* DSA, VCA0, VCA1 */
     case 0x2F: case 0x30: reply = answer(value); break; /* power offsets */
-    case 0x31: reply = answer(ovp); break;
+    case 0x31: reply = answer(0); break;                /* no over-voltage */
     case 0x2D: {
         const char *text = c[1] < 3 ? idn[c[1]] : "";
         uint8_t chars[3] = { 0, 0, 0 };

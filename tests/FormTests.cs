@@ -38,10 +38,10 @@ public class FormTests
                 try
                 {
                     Raise(dialog, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 50, 50, 0));
-                    frame = Pixel(dialog, 2, 80);
                     using (Bitmap bitmap = new Bitmap(dialog.Width, dialog.Height))
                     {
                         dialog.DrawToBitmap(bitmap, new Rectangle(0, 0, dialog.Width, dialog.Height));
+                        frame = bitmap.GetPixel(2, 80);
                         for (int x = 36; x < 120; x++)
                             for (int y = 8; y < 28; y++)
                                 title |= bitmap.GetPixel(x, y).GetBrightness() > 0.8;
