@@ -83,13 +83,14 @@ public static class visa32
         return Send(vi, Encoding.ASCII.GetBytes(writeFmt.Replace("%%", "%")));
     }
 
-    // "%*ly": the first count bytes of the array, sent as binary.
+    // "%*y": the first count bytes of the array, sent as binary; "%*ly" counts 32-bit units, so
+    // it takes four times as many bytes (past the end of a shorter array, which throws here).
     public static int viPrintf(int vi, string writeFmt, int count, byte[] arg)
     {
-        if (writeFmt != "%*ly")
+        if (writeFmt != "%*y" && writeFmt != "%*ly")
             return VI_ERROR_INV_FMT;
-        byte[] data = new byte[count];
-        Array.Copy(arg, data, count);
+        byte[] data = new byte[writeFmt == "%*ly" ? count * 4 : count];
+        Array.Copy(arg, data, data.Length);
         return Send(vi, data);
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Text;
 using RalvaVex;
 using Xunit;
 
@@ -55,6 +56,21 @@ public class BoardTests
             Assert.True(board.Close());
             Assert.Empty(boxes.Texts);
         }
+
+        // The texts follow VID and PID: a printable PID stays out of them, and an empty
+        // manufacturer's text (its end, 3, first) reads as empty.
+        UsbDeviceProperty property = new UsbDeviceProperty();
+        byte[] descriptor = new byte[128];
+        descriptor[2] = (byte)'A';
+        descriptor[3] = (byte)'B';
+        Encoding.Unicode.GetBytes("Lab(").CopyTo(descriptor, 4);
+        descriptor[12] = 3;
+        Assert.True(property.UpdateProperty(descriptor));
+        Assert.Equal("Lab", property.Manufacturer);
+        descriptor[4] = 16;
+        descriptor[5] = 3;
+        Assert.True(property.UpdateProperty(descriptor));
+        Assert.Equal("", property.Manufacturer);
     }
 
     [Fact]
@@ -76,7 +92,7 @@ public class BoardTests
         Usb3Device board = OpenBoard();
         string idn;
         Assert.True(board.QueryIdn(out idn));
-        Assert.Equal("SG6000BBA1B2C35F6 RFV1.02-2026-1214", idn);
+        Assert.Equal("BelraTix SG6000BBA1B2C35F6 RFV1.02-2026-1214", idn);
     }
 
     [Fact]
@@ -188,7 +204,7 @@ public class BoardTests
     }
 
     [Fact]
-    public void RefusesAFileWithoutTheWaveformHeader()
+    public void RefusesAFileWithoutTheHeaderAndReadsAShortOne()
     {
         using (MessageBoxes boxes = new MessageBoxes())
         {
@@ -199,6 +215,12 @@ public class BoardTests
             Assert.Equal(new[] { "Invalidate WaveForm Format" }, boxes.Texts);
             Assert.Equal(0, board.WfmSampleCount);
             Assert.False(board.CheckBbg());
+
+            // A file that ends before the length in its header gives the samples it holds.
+            path = WriteWfm(new short[64]);
+            File.WriteAllBytes(path, File.ReadAllBytes(path).Take(512 + 40).ToArray());
+            board.LoadWfmFile(path);
+            Assert.Equal(20, board.WfmSampleCount);
         }
     }
 
@@ -215,7 +237,7 @@ public class BoardTests
             }
             Assert.Empty(boxes.Texts);
             board.WaveFormIndex = 4;
-            Assert.True(board.LoadWaveform());
+            Assert.False(board.LoadWaveform());
             Assert.Equal(new[] { "Invalidate WaveForm, No Actions Maked." }, boxes.Texts);
         }
     }

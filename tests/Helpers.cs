@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -40,5 +41,21 @@ static class Progress
         worker.ProgressChanged += (s, e) => progress.Add(e.ProgressPercentage);
         result = job(worker);
         return progress;
+    }
+}
+
+// Runs this thread under a culture that writes decimals with a comma while it lives.
+sealed class CommaCulture : IDisposable
+{
+    readonly CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+
+    public CommaCulture()
+    {
+        System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+    }
+
+    public void Dispose()
+    {
+        System.Threading.Thread.CurrentThread.CurrentCulture = culture;
     }
 }

@@ -1,9 +1,9 @@
 using System;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using evdeNex;
 using StandIns;
 using Xunit;
@@ -25,6 +25,14 @@ public class InstrumentTests
         for (int i = 0; i < 100 && instrument.Log.Length < lines.Length; i++)
             Thread.Sleep(20);
         Assert.Equal(lines, instrument.Log);
+    }
+
+    // A call that must end, with its reply or VISA's timeout, well within 10 s.
+    static T Within<T>(Func<T> call)
+    {
+        Task<T> task = Task.Run(call);
+        Assert.True(task.Wait(10000), "The call is still waiting.");
+        return task.Result;
     }
 
     static byte[] Raw(params float[] values)
@@ -79,6 +87,7 @@ public class InstrumentTests
     [Fact]
     public void SpectrumAnalyserE4406()
     {
+        using (new CommaCulture())
         using (Instrument instrument = new Instrument())
         {
             instrument.Reply("*ESR?", "0");
@@ -91,7 +100,9 @@ public class InstrumentTests
             instrument.ReplyFloats("FETC:SPEC7?", 1.5f, -2.25f, 3f);
             viSA sa = Connect<viSA>(instrument);
             sa.Average = 2;
-            sa.SetRefer(-10);
+            sa.SetRefer(-10.5m);
+            sa.SetAtt("auto");
+            Assert.True(sa.AttAuto);
             sa.SetAtt(10m);
             sa.SetAtt("20");
             Assert.False(sa.AttAuto);
@@ -121,7 +132,7 @@ public class InstrumentTests
             Assert.Equal(0, sa.ModePhaseNoise());
             string[] format = { "FORMat:BORDer  SWAPped", "FORMat:DATA  REAL,32", "FETC:SPEC7?" };
             AssertSent(instrument, new[] {
-                "DISPlay:SPECtrum:WINDow:TRACe:Y:SCALe:RLEVel -10", "POW:ATT:Auto ON10", "POW:ATT 20",
+                "DISPlay:SPECtrum:WINDow:TRACe:Y:SCALe:RLEVel -10.5", "POW:ATT:Auto ON", "POW:ATT:Auto ON", "POW:ATT 20",
                 "POW:ATT:Auto?", "POW:ATT?", "SENS:FREQ:CENT 1000 MHz", "SENSe:SPECtrum:FREQuency:SPAN 10 MHz",
                 "SENSe:SPECtrum:BANDwidth 30000 Hz", "INIT:CONT OFF", "INIT:CONT ON", "CALC:SPEC:MARK:X 1000e6",
                 "CALC:SPEC:MARK1:FUNC Noise",
@@ -135,6 +146,7 @@ public class InstrumentTests
     [Fact]
     public void SpectrumAnalyserPxa()
     {
+        using (new CommaCulture())
         using (Instrument instrument = new Instrument())
         {
             byte[] screen = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
@@ -177,6 +189,7 @@ public class InstrumentTests
     [Fact]
     public void SignalGenerator()
     {
+        using (new CommaCulture())
         using (Instrument instrument = new Instrument())
         {
             instrument.Reply("*ESR?", "0");
@@ -209,7 +222,9 @@ public class InstrumentTests
         {
             byte[] file = Enumerable.Range(0, 300).Select(i => (byte)(i * 3)).ToArray();
             instrument.Reply("*ESR?", "0");
-            instrument.ReplyFloats("CALC:DATA? FDATA", 0.5f, -1.25f);
+            // 10001 points, more than a 16-bit byte count holds.
+            float[] points = Enumerable.Range(0, 10001).Select(i => i * 0.5f - 1000).ToArray();
+            instrument.ReplyFloats("CALC:DATA? FDATA", points);
             instrument.ReplyBlock("MMEM:TRAN? 'a.csa'", file);
             instrument.ReplyBlock("MMEM:TRAN? 'st.csa'", file.Reverse().ToArray());
             instrument.ReplyBlock("MMEM:TRAN? 'p.png'", file.Take(10).ToArray());
@@ -220,7 +235,7 @@ public class InstrumentTests
             na.TrigCount();
             decimal[] trace;
             Assert.Equal(0, na.GetTrace32(out trace));
-            Assert.Equal(new[] { 0.5m, -1.25m }, trace);
+            Assert.Equal(points.Select(p => (decimal)p), trace);
             byte[] buffer;
             Assert.Equal(0, na.TransFile("a.csa", out buffer));
             Assert.Equal(file, buffer);
@@ -244,6 +259,7 @@ public class InstrumentTests
     [Fact]
     public void PowerMeters()
     {
+        using (new CommaCulture())
         using (Instrument meter = new Instrument())
         using (Instrument epmMeter = new Instrument())
         {
@@ -308,7 +324,8 @@ public class InstrumentTests
     {
         using (Instrument instrument = new Instrument())
         {
-            instrument.ReplyFloats("CALCulate:DATA? SMEM", 2.5f, -7f);
+            float[] memory = Enumerable.Range(0, 10001).Select(i => i * 0.25f).ToArray();
+            instrument.ReplyFloats("CALCulate:DATA? SMEM", memory);
             instrument.ReplyRaw("OUTPDATF", Raw(1f, 2f, 3f, 4f));
             for (int channel = 1; channel <= 4; channel++)
                 instrument.ReplyRaw("OUTPDATF", Raw(channel, -channel));
@@ -324,7 +341,7 @@ public class InstrumentTests
 
             evdeNex.evdeNex instr = new evdeNex.evdeNex(instrument.Resource);
             Assert.Equal(0, instr.Open());
-            Assert.Equal(new Collection<float> { 2.5f, -7f }, instr.GetPnaMeMFloat());
+            Assert.Equal(memory, instr.GetPnaMeMFloat());
             Assert.Equal(new[] { 1f, 2f, 3f, 4f }, instr.GetVnaRaw(2));
             float[,] all = instr.GetVnaRaw2();
             Assert.Equal(new float[,] { { 1, -1, 2, -2, 3, -3, 4, -4 } }, all);
@@ -352,7 +369,7 @@ public class InstrumentTests
     }
 
     [Fact]
-    public void AnUnansweredOpcTimesOut()
+    public void AnUnansweredQueryEndsWithTheTimeout()
     {
         using (Instrument instrument = new Instrument())
         {
@@ -360,6 +377,11 @@ public class InstrumentTests
             instr.Open();
             Assert.Equal(Timeout, instr.Opc("INIT"));
             Assert.Equal(Timeout, instr.visaError);
+            Assert.Equal("", Within(() => instr.Wait("*OPC?")));
+            Assert.Equal(Timeout, instr.visaError);
+            viSA sa = Connect<viSA>(instrument);
+            Assert.Equal(Timeout, Within(() => sa.ESR()));
+            Assert.Equal(Timeout, Within(() => sa.TrigOnce()));
         }
     }
 }

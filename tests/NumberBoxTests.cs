@@ -55,6 +55,16 @@ public class NumberBoxTests
             other.Focus();
             Assert.Equal(90000000m, box.Number);
             Assert.Equal("90,000,000", box.Text);
+
+            // Text that is no number keeps the number, on Enter and focus loss; a step starts
+            // from it.
+            box.Text = "9x";
+            box.Press(Keys.Return);
+            box.Focus();
+            other.Focus();
+            Assert.Equal(90000000m, box.Number);
+            box.Press(Keys.Down);
+            Assert.True(box.Number < 90000000m);
         }
     }
 }

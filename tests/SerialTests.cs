@@ -13,7 +13,7 @@ public class SerialTests
             Assert.Equal(device.PortName, usb.PortName);
             Assert.True(usb.Open());
             bool success;
-            Assert.Equal("*IDN?\n\n", usb.Write("*IDN?", out success));
+            Assert.Equal("*IDN?\n", usb.Write("*IDN?", out success));
             Assert.True(success);
             Assert.True(usb.Close());
             Assert.False(usb.IsOpen);

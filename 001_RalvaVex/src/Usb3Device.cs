@@ -200,7 +200,8 @@ namespace RalvaVex
             }
             catch (Exception e)
             {
-                NumOfActiveDevices = 0;
+                NumOfActiveDevices = -1;
+                MessageBox.Show("Unable To Retrieve Connected Devices ", "USB Device Fail", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
 
@@ -235,7 +236,7 @@ namespace RalvaVex
 
                     return false;
                 }
-                if (TrimToString(serialNO) == Serial)
+                if (TrimToString(serialNO) == serial)
                 {
                     if (GetHandelBySerial(serialNO, ref Handel) != 1)
                     {
@@ -496,10 +497,8 @@ namespace RalvaVex
             link[2] = 0;
             link[3] = 0;
 
-            if (!WriteMcuDirect(link, "Link Error!"))
-            {
-                return false;
-            }
+            // A failed command still unlinks and closes the handle; Close then returns false.
+            Boolean sent = WriteMcuDirect(link, "Link Error!");
 
             if (!Close(Handel))
             {
@@ -507,7 +506,7 @@ namespace RalvaVex
 
                 return false;
             }
-            return true;
+            return sent;
         }
 
         Boolean SWriteDDR(UInt32 address64, byte[] data, UInt64 bytelength)
@@ -737,8 +736,8 @@ namespace RalvaVex
 
         public Boolean QueryIdn(out String idn)
         {
-            // The ID is assembled from nine MCU replies. Each contributes its bytes 1..3 as ASCII,
-            // and fixed text is inserted between the groups.
+            // The ID is a fixed prefix and nine MCU replies. Each contributes its bytes 1..3 as
+            // ASCII, and fixed text is inserted between the groups.
             idn = "BelraTix ";
             byte[] mcucmd = new byte[4];
             mcucmd[0] = IDN;
@@ -753,7 +752,7 @@ namespace RalvaVex
             }
             byte[] buf = BitConverter.GetBytes(data);
 
-            idn = Encoding.ASCII.GetString(buf, 1, buf.Length - 1);
+            idn += Encoding.ASCII.GetString(buf, 1, buf.Length - 1);
 
             mcucmd[3] = 3;
             if (!WriteMcu32(mcucmd, out data))
@@ -1292,9 +1291,8 @@ namespace RalvaVex
         {
             // The QMC table holds six Int16 values per 25 MHz step, starting at QMC_FREQ_MIN.
             // Example: 900 MHz gives (900M-400M)/25M = 20, then an offset of 120. A frequency
-            // below 400 MHz underflows the UInt64 subtraction, and the ushort cast then truncates
-            // it.
-            ushort inx = (ushort)(((FREQUENCY - QMC_FREQ_MIN)) / 25000000);
+            // below 400 MHz, or none set, takes the first step.
+            ushort inx = (ushort)(((FREQUENCY > QMC_FREQ_MIN ? FREQUENCY - QMC_FREQ_MIN : 0)) / 25000000);
             inx *= 6;
             if (!QmcReadData16(inx, out iOfs))
             {
@@ -1692,7 +1690,7 @@ namespace RalvaVex
 
             // The stream is closed only on the paths shown. An exception in between leaves the
             // file open.
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             BinaryReader br = new BinaryReader(fs, new UTF8Encoding());
             br.BaseStream.Seek(0, SeekOrigin.Begin);
             if (br.BaseStream.Length < 512)
@@ -1734,7 +1732,7 @@ namespace RalvaVex
                 // get fewer samples than len implies.
                 databuffer = br.ReadBytes(bytelen);
                 data.Clear();
-                for (int i = 0; i < bytelen / 2; i++)
+                for (int i = 0; i < databuffer.Length / 2; i++)
                 {
                     double d = BitConverter.ToInt16(databuffer, 2 * i);
                     data.Add((Int16)(d));
@@ -1755,7 +1753,7 @@ namespace RalvaVex
 
         
 
-        private void WriteWFM(BackgroundWorker backgroundWorker1)
+        private Boolean WriteWFM(BackgroundWorker backgroundWorker1)
         {
             byte[] DataBuf = new byte[data.Count * 2];
             byte[] temp = new byte[2];
@@ -1773,9 +1771,9 @@ namespace RalvaVex
                 }
             }
 
-            // The write result is not checked. addr_stop below is derived from this length.
+            // addr_stop below is derived from this length.
             waveformlength = (UInt64)DataBuf.Length;
-            WriteDDR(0, DataBuf, waveformlength);
+            return WriteDDR(0, DataBuf, waveformlength);
 
         }
 
@@ -1785,9 +1783,9 @@ namespace RalvaVex
             data[0] = DACINX;
             data[1] = (byte)(DacInx);
             // clk starts as dacreg[8] minus 1376256 (0x150000), and the shift below puts it in
-            // bits 16 and up. The offset is subtracted as UInt64, so a dacreg[8] below 1376256
-            // wraps to a huge value instead of going to zero, and the clk > 0 test then passes.
-            UInt64 clk = dacreg[8] - 1376256; ;
+            // bits 16 and up. A dacreg[8] not above 1376256 gives zero, and the clk > 0 test
+            // then fails.
+            UInt64 clk = dacreg[8] > 1376256 ? dacreg[8] - 1376256 : 0;
             if (clk > 0)
             {
                 clk <<= 16;
@@ -1946,7 +1944,10 @@ namespace RalvaVex
 
                 return;
             }
-            WriteWFM(backgroundWorker1);
+            if (!WriteWFM(backgroundWorker1))
+            {
+                return;
+            }
 
             if (!DacControl())
             {
@@ -2002,7 +2003,10 @@ namespace RalvaVex
             addr_stop -= 8;
 
             Thread.Sleep(5);
-            BbgStart();
+            if (!BbgStart())
+            {
+                return;
+            }
              backgroundWorker1.ReportProgress(100);
 
         }
@@ -2070,8 +2074,8 @@ namespace RalvaVex
 
         public Boolean LoadWaveform()
         {
-            // Only indices 1 to 3 load a waveform. Any other value shows a warning but still
-            // returns true.
+            // Only indices 1 to 3 load a waveform. Any other value shows a warning and returns
+            // false.
             switch (this.WaveFormIndex)
             {
                 case 1:
@@ -2094,7 +2098,7 @@ namespace RalvaVex
                     break;
                 default:
                     MessageBox.Show("Invalidate WaveForm, No Actions Maked.", "Waveform", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    break;
+                    return false;
             }
             return true;
         }

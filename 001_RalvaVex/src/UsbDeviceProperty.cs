@@ -24,8 +24,8 @@ namespace RalvaVex {
         public bool UpdateProperty(byte[] descriptor) {
             VID = BitConverter.ToUInt16(descriptor, 0);
             PID = BitConverter.ToUInt16(descriptor, 2);
-            // The scan starts at byte 2, so PID bytes that are printable land in Manufacturer too.
-            int pos = 2;
+            // The texts start after VID and PID, at byte 4.
+            int pos = 4;
             Manufacturer = string.Empty;
             for (; pos < 128; pos++) {
                 if (descriptor[pos] > 31 && descriptor[pos] < 127) {
@@ -33,9 +33,10 @@ namespace RalvaVex {
                 } else if (descriptor[pos] == 3)
                     break;
             }
-            // Drops the last collected char; throws if no printable byte was found before the
-            // first 3.
-            Manufacturer=Manufacturer.Substring(0,Manufacturer.Length-1);
+            // Drops the last collected char; stays empty if no printable byte was found before
+            // the first 3.
+            if (Manufacturer.Length > 0)
+                Manufacturer=Manufacturer.Substring(0,Manufacturer.Length-1);
             pos++;
             ProductDesc = string.Empty;
 

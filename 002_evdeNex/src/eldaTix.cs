@@ -80,9 +80,9 @@ namespace evdeNex
         {
             instr.Write("*ESR?");
             string ss = string.Empty;
-            // Reads are repeated until a non-empty reply arrives with a status that is not
-            // negative; a lasting error keeps this loop going.
-            while (ss.Length < 1 || ErrorCode < 0)
+            // Reads are repeated until a non-empty reply arrives; a negative status, such as a
+            // timeout, ends the wait and is returned.
+            while (ss.Length < 1 && ErrorCode >= 0)
             {
                 instr.Read(out ss);
             }

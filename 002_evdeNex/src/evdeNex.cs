@@ -128,8 +128,7 @@ namespace evdeNex
                 // character is the digit itself. For example "0804" gives 804.
                 s1 += BitConverter.ToString(fb, i, 1).Substring(1, 1);
             }
-            // Convert.ToInt16 throws OverflowException when the byte count is above 32767.
-            int contentbyte = Convert.ToInt16(s1);
+            int contentbyte = Convert.ToInt32(s1);
             //we are gonna read a 4bytes length decimal type data a unit so the expected result
             //is an array with elements' number = contentbyte/4
             int expectArrLength = contentbyte / 4;
@@ -188,8 +187,6 @@ namespace evdeNex
             {
                 s1 += BitConverter.ToString(fb, i, 1).Substring(1, 1);
             }
-            // Convert.ToInt32 allows image sizes above the 32767-byte limit of the Int16 trace
-            // readers.
             int contentbyte = Convert.ToInt32(s1);
             //we are gonna read a contentbyte length Bmp file 
             buffer = new byte[contentbyte];
@@ -239,8 +236,7 @@ namespace evdeNex
             {
                 s1 += BitConverter.ToString(fb, i, 1).Substring(1, 1);
             }
-            // Convert.ToInt16 throws OverflowException when the byte count is above 32767.
-            int contentbyte = Convert.ToInt16(s1);
+            int contentbyte = Convert.ToInt32(s1);
             //we are gonna read a 4bytes length ( C)float type data a unit so the expected result
             //is an array with elements' number = contentbyte/4
             int expectArrLength = contentbyte / 4;
@@ -657,8 +653,8 @@ namespace evdeNex
             // block.
             viError = visa32.viPrintf(session, cmd+scmd);
             if (viError < 0) return viError;
-            // "%*ly" sends exactly bytenumber bytes of buffer as binary.
-            viError = visa32.viPrintf(session, "%*ly", bytenumber, buffer);
+            // "%*y" sends exactly bytenumber bytes of buffer as binary.
+            viError = visa32.viPrintf(session, "%*y", bytenumber, buffer);
             if (viError < 0) return viError;
             viError = visa32.viPrintf(session, "\n");
             return viError;
@@ -701,8 +697,7 @@ namespace evdeNex
             byte[] array1 = new byte[l2];
             //scan the bytes for raw image data
             viError = visa32.viScanf(session, "%#y", ref l2, array1);
-            // The stream wraps array1, so it is created even when the data read failed; only the
-            // terminator status is returned.
+            if (viError < 0) return viError;
             stream = new System.IO.MemoryStream(array1);
             
             //Trushed the last bytes used for indicating the end.
@@ -761,9 +756,9 @@ namespace evdeNex
             {
                 i++;
                 //讀取儀器狀態
-                visa32.viScanf(session, "%t", rdstring);
+                viError = visa32.viScanf(session, "%t", rdstring);
             }
-            while (rdstring.Length <= 0);
+            while (rdstring.Length <= 0 && viError >= 0);
             return rdstring.ToString();
         }
 

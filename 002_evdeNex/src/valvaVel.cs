@@ -86,20 +86,18 @@ namespace evdeNex
             try
             {
                 string ss = string.Empty;
-                // WriteLine adds the NewLine text after the added "\n", so two line endings are
-                // sent.
-                serPort.WriteLine(cmd + "\n");
+                serPort.WriteLine(cmd);
                 int j = 0;
-                // Polls every 5 ms for up to about 10000 tries; the first non-empty chunk is
-                // returned, so a reply sent in pieces may be cut short.
-                while (ss.Length == 0)
+                // Polls every 5 ms for up to about 10000 tries, adding each chunk, until the reply
+                // ends with its line end.
+                while (!ss.EndsWith(serPort.NewLine))
                 {
                     if (j > 10000)
                     {
                         break;
                     }
                     System.Threading.Thread.Sleep(5);
-                    ss = serPort.ReadExisting();
+                    ss += serPort.ReadExisting();
                     j++;
                 }
                 System.Threading.Thread.Sleep(5);
@@ -148,19 +146,21 @@ namespace evdeNex
                 foreach (string name in subKeyNames)
                 {
                     // The device key is opened again for each subkey, since keys was replaced by
-                    // the subkey on the last pass.
-                    keys = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + str);
-                    keys = keys.OpenSubKey(name);
+                    // the subkey on the last pass; the key before is closed.
+                    keys.Close();
+                    using (RegistryKey device = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + str))
+                        keys = device.OpenSubKey(name);
                     // The port name is the text inside the last pair of brackets in FriendlyName,
-                    // for example "USB Serial (COM5)" gives "COM5".
-                    string FriendlyName = keys.GetValue("FriendlyName").ToString();
+                    // for example "USB Serial (COM5)" gives "COM5"; a name without them is skipped.
+                    string FriendlyName = Convert.ToString(keys.GetValue("FriendlyName"));
                     portStart = FriendlyName.LastIndexOf('(') + 1;
                     portEnd = FriendlyName.LastIndexOf(')');
-                    if (FriendlyName.Substring(portStart, portEnd - portStart) == portname)
+                    if (portEnd > portStart && FriendlyName.Substring(portStart, portEnd - portStart) == portname)
                     {
                         port = true;
                     }
                 }
+                keys.Close();
             }
             catch (Exception)
             {

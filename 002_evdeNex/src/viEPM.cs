@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 
@@ -32,9 +33,9 @@ namespace evdeNex
             // Any model name containing "A" takes the first channel; every other name takes the
             // second.
             if (EPMModle.ToString().Contains("A"))
-                instr.Write("SENS:FREQ " + f.ToString() + "MHz");
+                instr.Write("SENS:FREQ " + f.ToString(CultureInfo.InvariantCulture) + "MHz");
             else
-                instr.Write("SENS2:FREQ " + f.ToString() + "MHz");
+                instr.Write("SENS2:FREQ " + f.ToString(CultureInfo.InvariantCulture) + "MHz");
             
         }
 
@@ -56,14 +57,14 @@ namespace evdeNex
                     instr.Write("Init:Imm;*wai");
                     instr.Write("FETC1:POW:AC?");
                     Thread.Sleep(5);
-                    // An empty read means no answer yet, so this polls every 5 ms with no timeout;
-                    // a meter that never answers blocks here for good.
-                    while (buff==String.Empty)
+                    // An empty read means no answer yet, so this polls every 5 ms until a reply or a
+                    // negative status, such as a timeout.
+                    while (buff==String.Empty && ErrorCode >= 0)
                     {
                         Thread.Sleep(5);
                         instr.Read(out buff);
                     }
-                    ret = ret + Convert.ToSingle(buff);
+                    ret = ret + Convert.ToSingle(buff, CultureInfo.InvariantCulture);
                 }
                 instr.Write("Init:Cont On");               
             }
@@ -76,13 +77,13 @@ namespace evdeNex
                     instr.Write("Init2:Imm;*wai");
                     instr.Write("FETC2:POW:AC?");           
                     instr.Read(out buff);
-                    while (buff==String.Empty)
+                    while (buff==String.Empty && ErrorCode >= 0)
                     {
                         instr.Read(out buff);                       
                     }
                     // Readings are summed in the meter's units and divided once at the end, e.g.
                     // -10.2 and -10.4 give -10.3.
-                    ret = ret + Convert.ToSingle(buff);
+                    ret = ret + Convert.ToSingle(buff, CultureInfo.InvariantCulture);
                 }
                 instr.Write("Init2:Cont On");               
             }
@@ -109,16 +110,12 @@ namespace evdeNex
             }
         }
 
-        /// <summary>
-        /// The value is sent as formatted by the current culture, so a comma decimal separator
-        /// reaches the meter unchanged.
-        /// </summary>
         public void Offset(Single ofs)
         {
             if (this.EPMModle.ToString().Contains("A"))
-                instr.Write("sens:corr:gain2 " + ofs.ToString());
+                instr.Write("sens:corr:gain2 " + ofs.ToString(CultureInfo.InvariantCulture));
             else
-                instr.Write("sens2:corr:gain2 " + ofs.ToString());
+                instr.Write("sens2:corr:gain2 " + ofs.ToString(CultureInfo.InvariantCulture));
         }
 
         public void Offset(String ofs)

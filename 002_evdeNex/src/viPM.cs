@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 
 namespace evdeNex
@@ -21,12 +22,12 @@ namespace evdeNex
 
         public virtual int SetFrequency(Decimal f)
         {
-            return instr.Write("SENS:FREQ " + f.ToString() + "MHz");
+            return instr.Write("SENS:FREQ " + f.ToString(CultureInfo.InvariantCulture) + "MHz");
         }
 
         public virtual int SetFrequency2(Decimal f)
         {
-            return instr.Write("SENS2:FREQ " + f.ToString() + "MHz");
+            return instr.Write("SENS2:FREQ " + f.ToString(CultureInfo.InvariantCulture) + "MHz");
         }
 
         public virtual int GetPower(out Decimal pwr)
@@ -54,7 +55,7 @@ namespace evdeNex
                 }
                 // Channel 1 parses through Single, which can change the last digits, while channel
                 // 2 parses straight to Decimal.
-                buff = buff + ((Decimal)Convert.ToSingle(str));
+                buff = buff + ((Decimal)Convert.ToSingle(str, CultureInfo.InvariantCulture));
 
             }
             // Average of zero throws DivideByZeroException.
@@ -84,7 +85,7 @@ namespace evdeNex
                     if (this.ErrorCode < 0)
                         return this.ErrorCode;
                 }
-                buff = buff + Convert.ToDecimal(str);
+                buff = buff + Convert.ToDecimal(str, CultureInfo.InvariantCulture);
 
             }
             pwr = (Decimal)(buff / Average);

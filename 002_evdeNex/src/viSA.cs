@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 
@@ -72,20 +73,19 @@ namespace evdeNex
             switch (this.SaModel)
             {
                 case SaModel.E4406:
-                    return instr.Write("DISPlay:SPECtrum:WINDow:TRACe:Y:SCALe:RLEVel " + refer.ToString());
+                    return instr.Write("DISPlay:SPECtrum:WINDow:TRACe:Y:SCALe:RLEVel " + refer.ToString(CultureInfo.InvariantCulture));
                 case SaModel.PXA:
-                    return instr.Write("DISP:WIND:TRAC:Y:RLEV " + refer.ToString());
+                    return instr.Write("DISP:WIND:TRAC:Y:RLEV " + refer.ToString(CultureInfo.InvariantCulture));
             }
             return 0;
         }
 
         public virtual int SetAtt(Decimal att)
         {
-            // In auto mode the attenuation value is appended straight after "ON" with no
-            // separator.
+            // In auto mode the attenuation value is not sent; auto attenuation is turned on.
             if (this.AttAuto)
-                return instr.Write("POW:ATT:Auto ON" + att.ToString());
-            return instr.Write("POW:ATT " + att.ToString());
+                return instr.Write("POW:ATT:Auto ON");
+            return instr.Write("POW:ATT " + att.ToString(CultureInfo.InvariantCulture));
         }
 
         public int QueryAtt(out String att)
@@ -109,15 +109,15 @@ namespace evdeNex
         }
 
         /// <summary>
-        /// Any text containing "auto" in any case switches to auto, and the whole text is appended
-        /// after "ON"; other text is sent as a manual value and clears AttAuto.
+        /// Any text containing "auto" in any case turns auto attenuation on; other text is sent as a
+        /// manual value and clears AttAuto.
         /// </summary>
         public virtual int SetAtt(String att)
         {
             if (att.ToUpper().Contains("AUTO"))
             {
                 AttAuto = true;
-                return instr.Write("POW:ATT:Auto ON" + att.ToString());
+                return instr.Write("POW:ATT:Auto ON");
             }
             this.AttAuto = false;
             return instr.Write("POW:ATT " + att.ToString());
@@ -129,7 +129,7 @@ namespace evdeNex
         /// </summary>
         public virtual int SetFrequency(Decimal freq)
         {
-            return instr.Write("SENS:FREQ:CENT " + freq.ToString() + " MHz");
+            return instr.Write("SENS:FREQ:CENT " + freq.ToString(CultureInfo.InvariantCulture) + " MHz");
         }
 
         public virtual int SetSpan(Decimal span)
@@ -137,9 +137,9 @@ namespace evdeNex
             switch (this.SaModel)
             {
                 case SaModel.E4406:
-                    return instr.Write("SENSe:SPECtrum:FREQuency:SPAN " + span.ToString() + " MHz");
+                    return instr.Write("SENSe:SPECtrum:FREQuency:SPAN " + span.ToString(CultureInfo.InvariantCulture) + " MHz");
                 case SaModel.PXA:
-                    return instr.Write("SENS:FREQ:SPAN " + span.ToString() + " MHz");
+                    return instr.Write("SENS:FREQ:SPAN " + span.ToString(CultureInfo.InvariantCulture) + " MHz");
             }
             return 0;
         }
@@ -152,9 +152,9 @@ namespace evdeNex
             switch (this.SaModel)
             {
                 case SaModel.E4406:
-                    return instr.Write("SENSe:SPECtrum:BANDwidth " + rbw.ToString() + " Hz");
+                    return instr.Write("SENSe:SPECtrum:BANDwidth " + rbw.ToString(CultureInfo.InvariantCulture) + " Hz");
                 case SaModel.PXA:
-                    return instr.Write("SENS:BAND:RES " + rbw.ToString() + " Hz");
+                    return instr.Write("SENS:BAND:RES " + rbw.ToString(CultureInfo.InvariantCulture) + " Hz");
             }
             return 0;
         }
@@ -168,7 +168,7 @@ namespace evdeNex
                     // reports success.
                     return 0;
                 case SaModel.PXA:
-                    return instr.Write("SENS:BAND:VID " + vbw.ToString() + " Hz");
+                    return instr.Write("SENS:BAND:VID " + vbw.ToString(CultureInfo.InvariantCulture) + " Hz");
             }
             return 0;
         }
@@ -191,9 +191,8 @@ namespace evdeNex
         {
             instr.Write("INIT:IMM;*WAI; *ESR?");
             String buff = String.Empty;
-            // The loop also spins while ErrorCode is negative and has no timeout, so a failed read
-            // repeats indefinitely.
-            while(buff.Length<1 || ErrorCode<0)
+            // A negative status, such as a read timeout, ends the wait and is returned.
+            while(buff.Length<1 && ErrorCode>=0)
                 instr.Read(out buff);
             return ErrorCode;
         }    
@@ -205,11 +204,11 @@ namespace evdeNex
                 case SaModel.E4406:
                     // E4406 takes the marker position as a bare number with an e6 suffix, so freq
                     // stays in MHz.
-                    return instr.Write("CALC:SPEC:MARK:X " + freq.ToString() + "e6");
+                    return instr.Write("CALC:SPEC:MARK:X " + freq.ToString(CultureInfo.InvariantCulture) + "e6");
                 case SaModel.PXA:
                     // PXA needs the marker turned on before its position can be set.
                     instr.Write("CALC:MARK1:STAT ON");
-                    return instr.Write("CALC:MARK1:X " + freq.ToString() + " MHz");
+                    return instr.Write("CALC:MARK1:X " + freq.ToString(CultureInfo.InvariantCulture) + " MHz");
             }
             return 0;
         }
@@ -229,7 +228,7 @@ namespace evdeNex
                         instr.Read("CALC:SPEC:MARK:Y?",out buff);
                         if (ErrorCode < 0)
                             return ErrorCode;
-                        y = y + (Decimal)Convert.ToSingle(buff);
+                        y = y + (Decimal)Convert.ToSingle(buff, CultureInfo.InvariantCulture);
                     }
                     // Average of zero throws DivideByZeroException here, because y is a Decimal.
                     y = y / Average;
@@ -242,7 +241,7 @@ namespace evdeNex
                         instr.Read("CALC:MARK:Y?", out buff);
                         if (ErrorCode < 0)
                             return ErrorCode;
-                        y = y + (Decimal)Convert.ToSingle(buff);
+                        y = y + (Decimal)Convert.ToSingle(buff, CultureInfo.InvariantCulture);
                     }
                     y = y / Average;
                     return ErrorCode;
@@ -263,7 +262,7 @@ namespace evdeNex
                         instr.Read("CALC:SPEC:MARK:FUNC:RES?", out buff);
                         if (ErrorCode < 0)
                             return ErrorCode;
-                        y = y + (Decimal)Convert.ToSingle(buff);
+                        y = y + (Decimal)Convert.ToSingle(buff, CultureInfo.InvariantCulture);
                     }
                     y = y / Average;
                     return ErrorCode;
@@ -277,7 +276,7 @@ namespace evdeNex
                         instr.Read("CALC:MARK:Y?", out buff);
                         if (ErrorCode < 0)
                             return ErrorCode;
-                        y = y + (Decimal)Convert.ToSingle(buff);
+                        y = y + (Decimal)Convert.ToSingle(buff, CultureInfo.InvariantCulture);
                     }
                     y = y / Average;
                     return ErrorCode;

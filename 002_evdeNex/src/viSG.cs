@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace evdeNex
 {
@@ -31,12 +32,12 @@ namespace evdeNex
         /// </summary>
         public virtual int SetFreqnency(Decimal fmhz)
         {
-            return Write("FREQuency " + fmhz.ToString() + " MHz");
+            return Write("FREQuency " + fmhz.ToString(CultureInfo.InvariantCulture) + " MHz");
         }
 
         public virtual int SetPower(Decimal p)
         {
-            return instr.Write("POW:AMPL " + p.ToString() + " dBm");
+            return instr.Write("POW:AMPL " + p.ToString(CultureInfo.InvariantCulture) + " dBm");
         }
 
         public virtual int Output(bool on_off)
@@ -56,7 +57,7 @@ namespace evdeNex
         protected virtual int AwgBw(Decimal bwmhz)
         {
             // Bandwidth is given in MHz and sent with an e6 suffix, e.g. 3.84 becomes 3.84e6 Hz.
-            return this.instr.Write("source:radio:awgn:arb:bwidth " + bwmhz.ToString() + "e6");
+            return this.instr.Write("source:radio:awgn:arb:bwidth " + bwmhz.ToString(CultureInfo.InvariantCulture) + "e6");
         }
 
         protected virtual int AwgLength(int length)
@@ -84,7 +85,7 @@ namespace evdeNex
         /// </summary>
         public virtual int SetNoiseMod(Decimal bwmhz, int length, bool _fixed)
         {
-            if (this.instr.Write("source:radio:awgn:arb:bwidth " + bwmhz.ToString() + "e6") < 0)
+            if (this.instr.Write("source:radio:awgn:arb:bwidth " + bwmhz.ToString(CultureInfo.InvariantCulture) + "e6") < 0)
                 return ErrorCode;
             if (this.instr.Write("source:radio:awgn:arb:length " + length.ToString()) < 0)
                 return this.ErrorCode;
@@ -111,7 +112,7 @@ namespace evdeNex
                 return this.ErrorCode;
             if (this.instr.Write("RAD:CUST:DATA PN23") < 0)
                 return this.ErrorCode;
-            if (this.instr.Write("RADio:CUSTom:SRATe " + rate.ToString() + "e6") < 0)
+            if (this.instr.Write("RADio:CUSTom:SRATe " + rate.ToString(CultureInfo.InvariantCulture) + "e6") < 0)
                 return this.ErrorCode;
             if (this.instr.Write("RAD:CUST ON") < 0)
                 return this.ErrorCode;
@@ -130,7 +131,7 @@ namespace evdeNex
                         return this.ErrorCode;
                     if (this.instr.Write("RAD:TTON:ARB:ALIG CENT") < 0)
                         return this.ErrorCode;
-                    if (this.instr.Write("RAD:TTON:ARB:FSP " + space.ToString() + "MHz") < 0)
+                    if (this.instr.Write("RAD:TTON:ARB:FSP " + space.ToString(CultureInfo.InvariantCulture) + "MHz") < 0)
                         return this.ErrorCode;
                     if (this.instr.Write("RADio:TTONe:ARB:APPLy") < 0)
                         return this.ErrorCode;
@@ -138,7 +139,7 @@ namespace evdeNex
                 case SGMode.ESG:
                     if (this.instr.Write("RAD:MTON:ARB:SET:TABL:PHAS:INIT FIX") < 0)
                         return this.ErrorCode;
-                    if (this.instr.Write("RAD:MTON:ARB:SET:TABL:FSP " + space.ToString() + "MHz") < 0)
+                    if (this.instr.Write("RAD:MTON:ARB:SET:TABL:FSP " + space.ToString(CultureInfo.InvariantCulture) + "MHz") < 0)
                         return this.ErrorCode;
                     if (this.instr.Write("RAD:MTON:ARB:SET:TABL:NTON 2") < 0)
                         return this.ErrorCode;

@@ -1,6 +1,6 @@
 // Stand-in for the USB serial device that valvaVel finds (a device): socat makes a
 // pseudo-terminal, linked as a free /dev/ttyACM<n> port, that answers each line with the line
-// itself. The registry entry that Windows would write for USB VID 2047 / PID 00a1 is written
+// itself, sent in two pieces 50 ms apart (the text, then its line end). The registry entry that Windows would write for USB VID 2047 / PID 00a1 is written
 // through Mono's registry (MONO_REGISTRY_PATH chooses its folder) and removed on Dispose.
 // The process that opens the port needs libptyshim.so in LD_PRELOAD (see ptyshim.c).
 using System;
@@ -24,7 +24,7 @@ namespace StandIns
             while (File.Exists("/dev/ttyACM" + n))
                 n++;
             PortName = "/dev/ttyACM" + n;
-            socat = Process.Start(new ProcessStartInfo("socat", "PTY,link=" + PortName + ",rawer SYSTEM:cat") { UseShellExecute = false });
+            socat = Process.Start(new ProcessStartInfo("socat", "PTY,link=" + PortName + ",rawer \"SYSTEM:set -f; IFS=; while read -r l; do printf %s $l; sleep 0.05; echo; done\"") { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(PortName); i++)
                 Thread.Sleep(50);
             if (!File.Exists(PortName))

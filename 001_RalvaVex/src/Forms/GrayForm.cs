@@ -88,10 +88,13 @@ namespace RalvaVex.Forms {
             // Dark border 8 pixels wide; half of it lies outside the form and is clipped.
             Pen p = new Pen(Color.FromArgb(32, 32, 32),8);
             e.Graphics.DrawRectangle(p, rect);
+            p.Dispose();
             if(Logo!=null)
                 e.Graphics.DrawImage(Logo, 10, 8, 22, 22);
             // Title text goes right of the 22 pixel logo.
-            e.Graphics.DrawString(Text, Font, new SolidBrush(ForeColor), 36, 8);
+            SolidBrush brush = new SolidBrush(ForeColor);
+            e.Graphics.DrawString(Text, Font, brush, 36, 8);
+            brush.Dispose();
 
         }
 

@@ -38,6 +38,7 @@ namespace RalvaVex.Forms {
             // Sets Region at every draw, clipping the control to an ellipse; the region follows
             // the current size.
             this.Region= new Region(roundUser);
+            roundUser.Dispose();
             if (ShowOuter)
                 g.Clear(Color.FromArgb(128, Color.Red));
             else
@@ -46,18 +47,19 @@ namespace RalvaVex.Forms {
             // Diagonals from corner to corner form the X; the region clips their ends.
             g.DrawLine(p, 0, 0, this.Width, this.Height);
             g.DrawLine(p, this.Width, 0, 0, this.Height);
-            // A 2 pixel ring in BackColor smooths the jagged region edge. The earlier pen is not
-            // disposed.
+            // A 2 pixel ring in BackColor smooths the jagged region edge.
+            p.Dispose();
             p = new Pen(this.BackColor, 2);
             g.DrawEllipse(p, rt);
             p.Dispose();
         }
         protected override void OnPaint(PaintEventArgs e) {
-            // As in wsRoundButton, the buffer is not disposed after each paint.
+            // As in wsRoundButton, the buffer is disposed after each paint.
             bgc = BufferedGraphicsManager.Current;
             bg = bgc.Allocate(e.Graphics, new Rectangle(0, 0, ClientSize.Width, ClientSize.Height));
             OnDraw(bg.Graphics);
             bg.Render(e.Graphics);
+            bg.Dispose();
         }
     }
 }

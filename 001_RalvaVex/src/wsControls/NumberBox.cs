@@ -75,9 +75,9 @@ namespace RalvaVex.wsControls {
                 if (number == value)
                     return;
                 number = value;
+                UpdateText();
                 if(NumberChanged!=null)
                     NumberChanged(this, new EventArgs());
-                UpdateText();
             }
         }
 
@@ -175,7 +175,9 @@ namespace RalvaVex.wsControls {
                 if (Text[i] < '0' || Text[i] > '9')
                     Q++;
             string T = Text.Trim(new char[] { ',' });
-            number = Convert.ToDecimal(T);
+            // Text that is no number keeps the number as it was.
+            if (!Decimal.TryParse(T, out number))
+                number = Old;
             // Compared against the value before parsing, so a retyped equal value raises no event.
             changed = number != Old ? true : false;
             return Q;
@@ -212,7 +214,8 @@ namespace RalvaVex.wsControls {
         }
 
         public void NumberDown() {
-            int offset =  GetNumber(); //моя магия
+            bool changed;
+            int offset =  GetNumber(out changed); //моя магия
             // Exponent is digits right of the caret. Text "1,234,567" with the caret before 5
             // gives 9 - 6 - 1 - 0 = 2, a step of 100.
             decimal rel = (decimal)(Math.Pow(10, this.Text.Length - this.SelectionStart - offset - DecimalPlaces));
@@ -224,7 +227,8 @@ namespace RalvaVex.wsControls {
                 NumberChanged(this, new EventArgs());
         }
         public void NumberUp() {
-            int offset =  GetNumber(); //моя магия
+            bool changed;
+            int offset =  GetNumber(out changed); //моя магия
             decimal rel = (decimal)(Math.Pow(10, this.Text.Length - this.SelectionStart - offset - DecimalPlaces));
             number += this.Interval > rel ? this.Interval : rel;
             UpdateText();

@@ -56,22 +56,29 @@ namespace RalvaVex.wsControls {
             PointF center = new PointF((this.Width - size.Width) / 2, (this.Height - size.Height) / 2);
             if (ShowOuter) {
                 // Label drawn in BackColor on the filled circle so it stays readable.
-                g.FillPie(new SolidBrush(this.ForeColor), rect, 0f, 360);
-                g.DrawString(Lab, Font, new SolidBrush(this.BackColor),center);
+                SolidBrush fill = new SolidBrush(this.ForeColor);
+                SolidBrush text = new SolidBrush(this.BackColor);
+                g.FillPie(fill, rect, 0f, 360);
+                g.DrawString(Lab, Font, text,center);
+                fill.Dispose();
+                text.Dispose();
             }
             else {
                 Pen pen = new Pen(ForeColor, 1);
-                g.DrawString(Lab, Font, new SolidBrush(this.ForeColor),center);
+                SolidBrush text = new SolidBrush(this.ForeColor);
+                g.DrawString(Lab, Font, text,center);
                 g.DrawEllipse(pen, rect);
                 pen.Dispose();
+                text.Dispose();
             }
         }
         protected override void OnPaint(PaintEventArgs e) {
-            // Each paint allocates a new buffer that is never disposed.
+            // Each paint allocates a new buffer and disposes it after rendering.
             bgc = BufferedGraphicsManager.Current;
             bg = bgc.Allocate(e.Graphics, new Rectangle(0, 0, ClientSize.Width, ClientSize.Height));
             OnDraw(bg.Graphics);
             bg.Render(e.Graphics);
+            bg.Dispose();
         }
     }
 }
