@@ -198,7 +198,7 @@ namespace RalvaVex
                     MessageBox.Show("No Devices Connected System.", "USB Device", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 NumOfActiveDevices = -1;
                 MessageBox.Show("Unable To Retrieve Connected Devices ", "USB Device Fail", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -272,7 +272,7 @@ namespace RalvaVex
                 Thread.Sleep(10);
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -388,7 +388,7 @@ namespace RalvaVex
             
             if (checkTF)
             {
-                byte[] buf = new byte[512];
+                byte[] buf = new byte[PageLength];
                 Int32 status = TFRead(_handel, 0, buf);
                 Int32 count = 0;
                 Int32 maxcount = 25;
@@ -630,7 +630,7 @@ namespace RalvaVex
                 }
                 return false;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -652,7 +652,7 @@ namespace RalvaVex
                 Thread.Sleep(10);
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -668,7 +668,7 @@ namespace RalvaVex
                 }
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
                 return false;
@@ -1259,12 +1259,12 @@ namespace RalvaVex
         {
             // These are neutral correction values. The gain of 1920 is used where no table is
             // applied.
-            Int16 iOfs = (Int16)(0);
-            Int16 qOfs = (Int16)(0);
-            Int16 iGain = (Int16)(1920);
-            Int16 qGain = (Int16)(1920);
-            Int16 phase = (Int16)(0);
-            Qmc_Pwr_Ofs = (Int16)(0);
+            Int16 iOfs = 0;
+            Int16 qOfs = 0;
+            Int16 iGain = 1920;
+            Int16 qGain = 1920;
+            Int16 phase = 0;
+            Qmc_Pwr_Ofs = 0;
 
             
             if (!QmcSetOfs(iOfs, qOfs))
@@ -1276,7 +1276,7 @@ namespace RalvaVex
 
             byte[] mcucmd = new byte[4];
 
-            mcucmd[0] = 0x18;
+            mcucmd[0] = RF;
             if (OUTPUT)
             {
                 mcucmd[1] = 1;
@@ -1335,16 +1335,11 @@ namespace RalvaVex
             if (!QmcEnable())
                 return false;
 
-            Int16 iOfs_ = iOfs;
-            Int16 qOfs_ = qOfs;
-            Int16 iGain_ = iGain;
-            Int16 qGain_ = qGain;
-            Int16 phase_ = Qmcphase;
             Qmc_Pwr_Ofs = QmcPwr;
             
-            if (!QmcSetOfs(iOfs_, qOfs_))
+            if (!QmcSetOfs(iOfs, qOfs))
                 return false;
-            if (!QmcSetCor(iGain_, qGain_, phase_))
+            if (!QmcSetCor(iGain, qGain, Qmcphase))
                 return false;
             if (!SetQmcPwrOfs())
                 return false;
@@ -1383,9 +1378,9 @@ namespace RalvaVex
 
         public Boolean QmcSetOfs(Int32 iOfs, Int32 qOfs)
         {
-            UInt32 data = (uint)(0x98000);
+            UInt32 data = 0x98000;
             data += (ushort)Get2sValue(qOfs, QMC_OFS_MASK);
-            UInt32 data1 = (uint)(0x80000);
+            UInt32 data1 = 0x80000;
             data1 += (ushort)Get2sValue(iOfs, QMC_OFS_MASK);
 
             if (!DacSpiWrite(data))
@@ -1446,19 +1441,18 @@ namespace RalvaVex
         public Boolean SetFrequency(UInt64 f)
         {
             FREQUENCY = f;
-            byte[] data = new byte[8];
-            data = System.BitConverter.GetBytes(f);
+            byte[] data = System.BitConverter.GetBytes(f);
             // The shuffle builds two four-byte MCU commands. FREQ_L (0x15) goes with frequency
             // bytes 0..2 and FREQ_H (0x14) with bytes 3..5. Only 48 bits of f are sent, and
             // WriteMcu splits the eight bytes into these two commands in that order.
             data[7] = data[5];
             data[6] = data[4];
             data[5] = data[3];
-            data[4] = 0x14;
+            data[4] = FREQ_H;
             data[3] = data[2];
             data[2] = data[1];
             data[1] = data[0];
-            data[0] = 0x15;
+            data[0] = FREQ_L;
             if (!WriteMcu(data))
             {
                 MessageBox.Show("Fail To Set Frequency", "Communication Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1479,15 +1473,14 @@ namespace RalvaVex
         public Boolean SetPower(Int32 p)
         {
             POWER = p;
-            byte[] data = new byte[4];
-            data = BitConverter.GetBytes(p);
+            byte[] data = BitConverter.GetBytes(p);
             // Only the low 16 bits of p are sent, with byte 0 at data[2] and byte 1 at data[3].
             // Values outside the Int16 range are truncated, and negative values rely on two's
             // complement in those two bytes.
             data[3] = data[1];
             data[2] = data[0];
             data[1] = 0;
-            data[0] = 0x16;
+            data[0] = RFPOWER;
             if (!WriteMcu(data))
             {
                 MessageBox.Show("Fail To Set Power", "Communication Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1532,7 +1525,7 @@ namespace RalvaVex
             }
             byte[] mcucmd = new byte[4];
 
-            mcucmd[0] = 0x18;
+            mcucmd[0] = RF;
             if (OUTPUT)
             {
                 mcucmd[1] = 1;
@@ -1548,7 +1541,7 @@ namespace RalvaVex
         {
             byte[] mcucmd = new byte[4];
 
-            mcucmd[0] = 0x17;
+            mcucmd[0] = MOD;
             if (on_off)
             {
                 mcucmd[1] = 1;
@@ -1564,7 +1557,7 @@ namespace RalvaVex
         {
             byte[] mcucmd = new byte[4];
 
-            mcucmd[0] = 0x19;
+            mcucmd[0] = REF;
             if (this.EXTREF)
             {
                 mcucmd[1] = 1;
@@ -1581,10 +1574,9 @@ namespace RalvaVex
         {
             Thread.Sleep(5);
             byte[] mcucmd = new byte[4];
-            byte[] data = new byte[4];
             // Only the low 24 bits of val are sent, in little-endian order.
-            data = BitConverter.GetBytes(val);
-            mcucmd[0] = 0x24;
+            byte[] data = BitConverter.GetBytes(val);
+            mcucmd[0] = VCA0;
             mcucmd[1] = data[0];
             mcucmd[2] = data[1];
             mcucmd[3] = data[2];
@@ -1596,9 +1588,8 @@ namespace RalvaVex
         {
             Thread.Sleep(5);
             byte[] mcucmd = new byte[4];
-            byte[] data = new byte[4];
-            data = BitConverter.GetBytes(val);
-            mcucmd[0] = 0x25;
+            byte[] data = BitConverter.GetBytes(val);
+            mcucmd[0] = VCA1;
             mcucmd[1] = data[0];
             mcucmd[2] = data[1];
             mcucmd[3] = data[2];
@@ -1610,9 +1601,8 @@ namespace RalvaVex
         {
             Thread.Sleep(5);
             byte[] mcucmd = new byte[4];
-            byte[] data = new byte[4];
-            data = BitConverter.GetBytes(val);
-            mcucmd[0] = 0x23;
+            byte[] data = BitConverter.GetBytes(val);
+            mcucmd[0] = DSA;
             mcucmd[1] = data[0];
             mcucmd[2] = data[1];
             mcucmd[3] = data[2];
@@ -1726,7 +1716,7 @@ namespace RalvaVex
                 // The power offset is stored relative to Wfm_Pwr_REF, which is 8847, so a header
                 // value of 8847 gives 0. The Int16 cast drops the high bits of the header's Int32.
                 Wfm_Pwr_Ofs = (Int16)(BitConverter.ToInt32(databuffer, 256));
-                Wfm_Pwr_Ofs -= (Int16)(Wfm_Pwr_REF);
+                Wfm_Pwr_Ofs -= Wfm_Pwr_REF;
                 Int32 bytelen = (Int32)len;
                 // ReadBytes returns fewer bytes than asked if the file is short, so the loop may
                 // get fewer samples than len implies.
@@ -1734,8 +1724,7 @@ namespace RalvaVex
                 data.Clear();
                 for (int i = 0; i < databuffer.Length / 2; i++)
                 {
-                    double d = BitConverter.ToInt16(databuffer, 2 * i);
-                    data.Add((Int16)(d));
+                    data.Add(BitConverter.ToInt16(databuffer, 2 * i));
                 }
             }
             else
@@ -1800,7 +1789,6 @@ namespace RalvaVex
                 clk = DacClock / clk;
             }
 
-            byte[] temp = new byte[8];
             // Only the low six bytes of clk are copied, after the DACINX opcode and the DacInx
             // byte, so the command is exactly eight bytes.
             Array.Copy(BitConverter.GetBytes(clk), 0, data, 2, 6);
@@ -1813,7 +1801,7 @@ namespace RalvaVex
 
         Boolean ReLink(BackgroundWorker backgroundWorker1)
         {
-            byte[] buf = new byte[512];
+            byte[] buf = new byte[PageLength];
             byte[] ack = new byte[4];
             
 
@@ -2280,7 +2268,7 @@ namespace RalvaVex
         const byte QMCOFS = 0x30;
         const byte Query_OVP = 0x31;
         public Boolean OVP = false;
-        const byte Congif_MMCM = 0x32;
+        const byte Config_MMCM = 0x32;
 
         public Boolean WriteMcu(byte[] data)
         {
@@ -2414,9 +2402,7 @@ namespace RalvaVex
             byte[] data = new byte[4];
 
             data[0] = WFMOFS;
-            byte[] temp = new byte[4];
-
-            temp = BitConverter.GetBytes(Wfm_Pwr_Ofs);
+            byte[] temp = BitConverter.GetBytes(Wfm_Pwr_Ofs);
             data[1] = temp[0];
             data[2] = temp[1];
 
@@ -2428,9 +2414,7 @@ namespace RalvaVex
             byte[] data = new byte[4];
 
             data[0] = QMCOFS;
-            byte[] temp = new byte[4];
-
-            temp = BitConverter.GetBytes(Qmc_Pwr_Ofs);
+            byte[] temp = BitConverter.GetBytes(Qmc_Pwr_Ofs);
             data[1] = temp[0];
             data[2] = temp[1];
 
@@ -2476,21 +2460,20 @@ namespace RalvaVex
 
             // Each mask is M / divider / 2 * 65 plus 0x1000. Example: dac_clk 400, inx 1 gives M1
             // = 100, so 400/100/2*65 = 130, and the mask is 0x1082.
-            UInt32 M0_MASK = (UInt32)(M / M1 / 2 * 65);
+            UInt32 M0_MASK = M / M1 / 2 * 65;
             M0_MASK += Mx;
 
             UInt32 M1_temp = M0 / 4;
-            UInt32 M1_MASK = (UInt32)(M / M1_temp / 2 * 65);
+            UInt32 M1_MASK = M / M1_temp / 2 * 65;
             M1_MASK += Mx;
 
-            UInt32 M2_temp = M0;
-            UInt32 M2_MASK = (UInt32)(M / M2_temp / 2 * 65);
+            UInt32 M2_MASK = M / M0 / 2 * 65;
             M2_MASK += Mx;
             UInt32 ph_reg = M2_MASK;
             // 45 / (M / M0) is integer division before it is assigned to the double. When M/M0
             // exceeds 45, val is 0 and phase / val is infinite.
             double val = 45 / (M / M0);
-            UInt32 ph = (UInt32)((UInt32)(phase / val));
+            UInt32 ph = (UInt32)(phase / val);
             // The phase steps are packed above bit 13 of the phase register.
             ph_reg += ph * 0x2000;
 
