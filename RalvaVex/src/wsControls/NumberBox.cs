@@ -168,19 +168,19 @@ namespace RalvaVex.wsControls {
         }
 
         private int GetNumber(out bool changed) {
-            decimal Old = number;
-            int P = this.SelectionStart;
-            int Q = 0, i =0;
-            for (i = P; i < this.Text.Length; i++)
+            decimal old = number;
+            int pos = this.SelectionStart;
+            int n = 0;
+            for (int i = pos; i < this.Text.Length; i++)
                 if (Text[i] < '0' || Text[i] > '9')
-                    Q++;
-            string T = Text.Trim(new char[] { ',' });
+                    n++;
+            string text = Text.Trim(new char[] { ',' });
             // Text that is no number keeps the number as it was.
-            if (!Decimal.TryParse(T, out number))
-                number = Old;
+            if (!Decimal.TryParse(text, out number))
+                number = old;
             // Compared against the value before parsing, so a retyped equal value raises no event.
-            changed = number != Old ? true : false;
-            return Q;
+            changed = number != old;
+            return n;
         }
         public decimal NumberMin { get; set; } 
         public decimal NumberMax { get; set; } 
