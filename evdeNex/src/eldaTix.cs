@@ -79,12 +79,12 @@ namespace evdeNex
         public virtual int ESR()
         {
             instr.Write("*ESR?");
-            string ss = string.Empty;
+            string reply = string.Empty;
             // Reads are repeated until a non-empty reply arrives; a negative status, such as a
             // timeout, ends the wait and is returned.
-            while (ss.Length < 1 && ErrorCode >= 0)
+            while (reply.Length < 1 && ErrorCode >= 0)
             {
-                instr.Read(out ss);
+                instr.Read(out reply);
             }
             return ErrorCode;
         }

@@ -280,15 +280,15 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
             // The byte count is taken in machine byte order from the two header bytes, so it
             // cannot be above 65535.
-            int bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
+            int byteCount = (int)BitConverter.ToUInt16(fb2, 0);
             // Each point takes 8 bytes, a real and an imaginary float, so 1608 bytes give 201
             // points and 402 floats.
-            int tata = bytesreamain / 8;// real value take 4byte while image value also take 4chars
-            byte[] bb2 = new byte[bytesreamain];
-            float[] sdata = new float[tata * 2];
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
+            int points = byteCount / 8;// real value take 4byte while image value also take 4chars
+            byte[] bb2 = new byte[byteCount];
+            float[] sdata = new float[points * 2];
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
-            for (int i = 0; i < tata * 2; i++)
+            for (int i = 0; i < points * 2; i++)
                 sdata[i] = BitConverter.ToSingle(bb2, i * 4);
             return sdata;
         }
@@ -310,19 +310,19 @@ namespace evdeNex
             byte[] fb2 = new byte[2];
             int length2 = 2;
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            int bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
+            int byteCount = (int)BitConverter.ToUInt16(fb2, 0);
 
-            int tata = bytesreamain / 8;// real value take 4byte while image value also take 4chars
+            int points = byteCount / 8;// real value take 4byte while image value also take 4chars
 
             // The point count comes from channel 1 only; the later channels are assumed to have
             // the same size.
-            float[,] sdata = new float[tata, 8];
+            float[,] sdata = new float[points, 8];
 
-            byte[] bb2 = new byte[bytesreamain];
+            byte[] bb2 = new byte[byteCount];
             // bb2 is sized from channel 1 and reused, so a longer later channel overruns it.
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
-            for (int i = 0; i < tata; i++)
+            for (int i = 0; i < points; i++)
             {
                 sdata[i, 0] = BitConverter.ToSingle(bb2, i * 8);
                 sdata[i, 1] = BitConverter.ToSingle(bb2, i * 8 + 4);
@@ -338,10 +338,10 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
+            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
-            for (int i = 0; i < tata; i++)
+            for (int i = 0; i < points; i++)
             {
                 sdata[i, 2] = BitConverter.ToSingle(bb2, i * 8);
                 sdata[i, 3] = BitConverter.ToSingle(bb2, i * 8 + 4);
@@ -355,10 +355,10 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
+            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
-            for (int i = 0; i < tata; i++)
+            for (int i = 0; i < points; i++)
             {
                 sdata[i, 4] = BitConverter.ToSingle(bb2, i * 8);
                 sdata[i, 5] = BitConverter.ToSingle(bb2, i * 8 + 4);
@@ -372,10 +372,10 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
+            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
-            for (int i = 0; i < tata; i++)
+            for (int i = 0; i < points; i++)
             {
                 sdata[i, 6] = BitConverter.ToSingle(bb2, i * 8);
                 sdata[i, 7] = BitConverter.ToSingle(bb2, i * 8 + 4);
@@ -404,13 +404,13 @@ namespace evdeNex
             byte[] fb2 = new byte[2];
             int length2 = 2;
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            int bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
+            int byteCount = (int)BitConverter.ToUInt16(fb2, 0);
 
-            int tata = bytesreamain / 8;// real value take 4byte while image value also take 4chars
+            int points = byteCount / 8;// real value take 4byte while image value also take 4chars
 
-            byte[] bb2 = new byte[bytesreamain];
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
-            for (int i = 0; i < tata; i++)
+            byte[] bb2 = new byte[byteCount];
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
+            for (int i = 0; i < points; i++)
             {
                 data[i, iSaa] = BitConverter.ToSingle(bb2, i * 8);
                 data[i, iSaa + 1] = BitConverter.ToSingle(bb2, i * 8 + 4);
@@ -424,10 +424,10 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
+            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
-            for (int i = 0; i < tata; i++)
+            for (int i = 0; i < points; i++)
             {
                 data[i, iSab] = BitConverter.ToSingle(bb2, i * 8);
                 data[i, iSab + 1] = BitConverter.ToSingle(bb2, i * 8 + 4);
@@ -441,10 +441,10 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
+            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
-            for (int i = 0; i < tata; i++)
+            for (int i = 0; i < points; i++)
             {
                 data[i, iSba] = BitConverter.ToSingle(bb2, i * 8);
                 data[i, iSba + 1] = BitConverter.ToSingle(bb2, i * 8 + 4);
@@ -458,10 +458,10 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
-            viError = visa32.viScanf(session, "%#y", ref bytesreamain, bb2);
+            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
-            for (int i = 0; i < tata; i++)
+            for (int i = 0; i < points; i++)
             {
                 data[i, iSbb] = BitConverter.ToSingle(bb2, i * 8);
                 data[i, iSbb + 1] = BitConverter.ToSingle(bb2, i * 8 + 4);
@@ -587,7 +587,7 @@ namespace evdeNex
         }
 
         //讀取原生 double 數據
-        public double[] GetTraceDouble(int section)
+        public double[] GetTraceDouble(int vi)
         {
             //Creat a 2byte containor to read the scale of length 
             byte[] fb = new byte[2];
@@ -597,10 +597,10 @@ namespace evdeNex
             int l1 = 1;
             //scan the '#' notice the return value is the length of the data be 
             //read
-            viError = visa32.viScanf(section, "%#y", ref l1, fb);
+            viError = visa32.viScanf(vi, "%#y", ref l1, fb);
             //scan the following bytes saved into buffer the return value is
             //scale of the following byte
-            viError = visa32.viScanf(section, "%#y", ref l1, fb);
+            viError = visa32.viScanf(vi, "%#y", ref l1, fb);
             char fb1 = BitConverter.ToChar(fb, 0);
             int scalebyte = Convert.ToInt16(fb1.ToString());
             //scan the bytes of the data's length to get the length of the following 
@@ -611,7 +611,7 @@ namespace evdeNex
 
             for (int i = 0; i < scalebyte; i++)
             {
-                viError = visa32.viScanf(section, "%#y", ref length, fb);
+                viError = visa32.viScanf(vi, "%#y", ref length, fb);
 
                 //transfer char type to int type
                 char fb2 = BitConverter.ToChar(fb, 0);
@@ -627,7 +627,7 @@ namespace evdeNex
             //scan the bytes for raw data and reassemble it into 8bytes units  
             //and then convert it to 8bytes float  and then save it in the 
             //double array. 
-            viError = visa32.viScanf(section, "%#y", ref l2, array1);
+            viError = visa32.viScanf(vi, "%#y", ref l2, array1);
             for (int i = 0; i < expectArrLength; i++)
             {
                 array[i] = BitConverter.ToDouble(array1, i * 8);
@@ -706,7 +706,7 @@ namespace evdeNex
         }
 
         //讀取原生 Float 數據
-        public float[] GetSpectrumFloat(int section, int nop, float refer,float scale)
+        public float[] GetSpectrumFloat(int vi, int nop, float refer,float scale)
         {
             //對這個E5063而言
             //首先要讀取掉前面的幾個字節
@@ -714,14 +714,14 @@ namespace evdeNex
             byte[] fb = new byte[2];
             int length = 2;
             //讀取掉前面兩個字節
-            viError = visa32.viScanf(section, "%#y", ref length, fb);
+            viError = visa32.viScanf(vi, "%#y", ref length, fb);
             byte[] fb2 = new byte[2];
             int length2 = 2;
-            viError = visa32.viScanf(section, "%#y", ref length2, fb2);
+            viError = visa32.viScanf(vi, "%#y", ref length2, fb2);
             // The buffer holds exactly 601 two-byte points, so nop must be at most 601.
             byte[] bb2 = new byte[1202];
-            int bytesreamain = (int)BitConverter.ToUInt16(fb2, 0);
-            viError = visa32.viScanf(section, "%#y", ref bytesreamain, bb2);
+            int byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            viError = visa32.viScanf(vi, "%#y", ref byteCount, bb2);
             byte[] deb = new byte[2];
             int pos = 0;
             //transfer the raw data to the actual data

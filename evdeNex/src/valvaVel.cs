@@ -38,10 +38,10 @@ namespace evdeNex
         //检查注册表信息中符合输入pid的串口       
         public bool AllocateDefaultPort()
         {
-            Collection<string> ss = GetActivePorts();
-            if (ss.Count > 0)
+            Collection<string> ports = GetActivePorts();
+            if (ports.Count > 0)
             {
-                serPort.PortName = ss[0];
+                serPort.PortName = ports[0];
                 return true;
             }
             else
@@ -85,24 +85,24 @@ namespace evdeNex
         {
             try
             {
-                string ss = string.Empty;
+                string reply = string.Empty;
                 serPort.WriteLine(cmd);
                 int j = 0;
                 // Polls every 5 ms for up to about 10000 tries, adding each chunk, until the reply
                 // ends with its line end.
-                while (!ss.EndsWith(serPort.NewLine))
+                while (!reply.EndsWith(serPort.NewLine))
                 {
                     if (j > 10000)
                     {
                         break;
                     }
                     System.Threading.Thread.Sleep(5);
-                    ss += serPort.ReadExisting();
+                    reply += serPort.ReadExisting();
                     j++;
                 }
                 System.Threading.Thread.Sleep(5);
                 sucess = true;
-                return ss;
+                return reply;
             }
             catch (Exception ex)
             {
@@ -116,57 +116,57 @@ namespace evdeNex
 
         public Collection<string> GetActivePorts()
         {
-            string[] ss = SerialPort.GetPortNames();
+            string[] names = SerialPort.GetPortNames();
             Collection<string> output = new Collection<string>();
 
-            for (int i = 0; i < ss.Length; i++)
+            for (int i = 0; i < names.Length; i++)
             {
-                if (CheckPort(ss[i]))
+                if (CheckPort(names[i]))
                 {
-                    output.Add(ss[i]);
+                    output.Add(names[i]);
                 }
             }
             return output;
         }
         public bool CheckPort(string portname)
         {
-            bool port = false;
-            RegistryKey keys;
+            bool found = false;
+            RegistryKey key;
             int portStart = 0;
             int portEnd = 0;
-            string str = "VID_" + VID + "&PID_" + PID;
+            string deviceId = "VID_" + VID + "&PID_" + PID;
             try
             {
-                keys = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + str);
-                if (keys == null)
+                key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + deviceId);
+                if (key == null)
                 {
                     return false;
                 }
-                string[] subKeyNames = keys.GetSubKeyNames();
+                string[] subKeyNames = key.GetSubKeyNames();
                 foreach (string name in subKeyNames)
                 {
-                    // The device key is opened again for each subkey, since keys was replaced by
+                    // The device key is opened again for each subkey, since key was replaced by
                     // the subkey on the last pass; the key before is closed.
-                    keys.Close();
-                    using (RegistryKey device = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + str))
-                        keys = device.OpenSubKey(name);
+                    key.Close();
+                    using (RegistryKey device = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + deviceId))
+                        key = device.OpenSubKey(name);
                     // The port name is the text inside the last pair of brackets in FriendlyName,
                     // for example "USB Serial (COM5)" gives "COM5"; a name without them is skipped.
-                    string FriendlyName = Convert.ToString(keys.GetValue("FriendlyName"));
-                    portStart = FriendlyName.LastIndexOf('(') + 1;
-                    portEnd = FriendlyName.LastIndexOf(')');
-                    if (portEnd > portStart && FriendlyName.Substring(portStart, portEnd - portStart) == portname)
+                    string friendlyName = Convert.ToString(key.GetValue("FriendlyName"));
+                    portStart = friendlyName.LastIndexOf('(') + 1;
+                    portEnd = friendlyName.LastIndexOf(')');
+                    if (portEnd > portStart && friendlyName.Substring(portStart, portEnd - portStart) == portname)
                     {
-                        port = true;
+                        found = true;
                     }
                 }
-                keys.Close();
+                key.Close();
             }
             catch (Exception)
             {
 
             }
-            return port;
+            return found;
         }
     }
 }
