@@ -1,10 +1,7 @@
-using System.Windows.Forms;
-using evdeNex;
-
 namespace evdeNex
 {
     /// <summary>
-    /// Both names are analyser models; this file uses no other members of the namespace.
+    /// Spectrum analyser models; viSA chooses its command set by them.
     /// </summary>
     public enum SaModel { E4406,PXA}
 }

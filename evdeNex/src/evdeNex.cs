@@ -280,7 +280,7 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
             // The byte count is taken in machine byte order from the two header bytes, so it
             // cannot be above 65535.
-            int byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            int byteCount = BitConverter.ToUInt16(fb2, 0);
             // Each point takes 8 bytes, a real and an imaginary float, so 1608 bytes give 201
             // points and 402 floats.
             int points = byteCount / 8;// real value take 4byte while image value also take 4chars
@@ -310,7 +310,7 @@ namespace evdeNex
             byte[] fb2 = new byte[2];
             int length2 = 2;
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            int byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            int byteCount = BitConverter.ToUInt16(fb2, 0);
 
             int points = byteCount / 8;// real value take 4byte while image value also take 4chars
 
@@ -338,7 +338,7 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            byteCount = BitConverter.ToUInt16(fb2, 0);
             viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
             for (int i = 0; i < points; i++)
@@ -355,7 +355,7 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            byteCount = BitConverter.ToUInt16(fb2, 0);
             viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
             for (int i = 0; i < points; i++)
@@ -372,7 +372,7 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            byteCount = BitConverter.ToUInt16(fb2, 0);
             viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
             for (int i = 0; i < points; i++)
@@ -404,7 +404,7 @@ namespace evdeNex
             byte[] fb2 = new byte[2];
             int length2 = 2;
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            int byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            int byteCount = BitConverter.ToUInt16(fb2, 0);
 
             int points = byteCount / 8;// real value take 4byte while image value also take 4chars
 
@@ -424,7 +424,7 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            byteCount = BitConverter.ToUInt16(fb2, 0);
             viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
             for (int i = 0; i < points; i++)
@@ -441,7 +441,7 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            byteCount = BitConverter.ToUInt16(fb2, 0);
             viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
             for (int i = 0; i < points; i++)
@@ -458,7 +458,7 @@ namespace evdeNex
             viError = visa32.viScanf(session, "%#y", ref length, fb);
             fb2 = new byte[2];
             viError = visa32.viScanf(session, "%#y", ref length2, fb2);
-            byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            byteCount = BitConverter.ToUInt16(fb2, 0);
             viError = visa32.viScanf(session, "%#y", ref byteCount, bb2);
 
             for (int i = 0; i < points; i++)
@@ -506,7 +506,7 @@ namespace evdeNex
                 char fb2 = BitConverter.ToChar(digit, 0);
                 // Length digits are read one at a time and weighted by powers of ten, so "1604"
                 // gives 1*1000 + 6*100 + 0*10 + 4 = 1604.
-                l2 = l2 + Convert.ToInt16(fb2.ToString()) * (int)(Math.Pow(10,(float)(scalebyte-1-i)));
+                l2 = l2 + Convert.ToInt16(fb2.ToString()) * (int)Math.Pow(10, scalebyte - 1 - i);
             }
             byte[] array1 = new byte[l2];
             //we are gonna read a 4bytes length (float type) data a unit so the expected result
@@ -562,7 +562,7 @@ namespace evdeNex
 
                 //transfer char type to int type
                 char fb2 = BitConverter.ToChar(digit, 0);
-                l2 = l2 + Convert.ToInt16(fb2.ToString()) * (int)(Math.Pow(10, (float)(scalebyte - 1 - i)));
+                l2 = l2 + Convert.ToInt16(fb2.ToString()) * (int)Math.Pow(10, scalebyte - 1 - i);
             }
             byte[] array1 = new byte[l2];
             //we are gonna read a 4bytes length (float type) data a unit so the expected result
@@ -615,7 +615,7 @@ namespace evdeNex
 
                 //transfer char type to int type
                 char fb2 = BitConverter.ToChar(fb, 0);
-                l2 = l2 + Convert.ToInt16(fb2.ToString()) * (int)(Math.Pow(10, (float)(scalebyte - 1 - i)));
+                l2 = l2 + Convert.ToInt16(fb2.ToString()) * (int)Math.Pow(10, scalebyte - 1 - i);
             }
             byte[] array1 = new byte[l2];
             //we are gonna read a 8bytes length (double type) data a unit so the expected result
@@ -644,10 +644,9 @@ namespace evdeNex
         {
             //creat a new byte[]buffer contains cmd
             int bytenumber = buffer.Length;
-            string scmd = "#";
             // Builds a definite-length block header: 1234 bytes gives "#41234", four digits then
             // the count.
-            scmd = scmd + bytenumber.ToString().Length.ToString()
+            string scmd = "#" + bytenumber.ToString().Length.ToString()
                 + bytenumber.ToString();
             // cmd is joined directly to the header, so it must hold its own separator before the
             // block.
@@ -692,7 +691,7 @@ namespace evdeNex
 
                 //transfer char type to int type
                 char fb2 = BitConverter.ToChar(digit, 0);
-                l2 = l2 + Convert.ToInt16(fb2.ToString()) * (int)(Math.Pow(10, (float)(scalebyte - 1 - i)));
+                l2 = l2 + Convert.ToInt16(fb2.ToString()) * (int)Math.Pow(10, scalebyte - 1 - i);
             }
             byte[] array1 = new byte[l2];
             //scan the bytes for raw image data
@@ -720,7 +719,7 @@ namespace evdeNex
             viError = visa32.viScanf(vi, "%#y", ref length2, fb2);
             // The buffer holds exactly 601 two-byte points, so nop must be at most 601.
             byte[] bb2 = new byte[1202];
-            int byteCount = (int)BitConverter.ToUInt16(fb2, 0);
+            int byteCount = BitConverter.ToUInt16(fb2, 0);
             viError = visa32.viScanf(vi, "%#y", ref byteCount, bb2);
             byte[] deb = new byte[2];
             int pos = 0;
@@ -751,10 +750,8 @@ namespace evdeNex
             System.Text.StringBuilder rdstring = new StringBuilder(10);
             //發送指令
             viError = visa32.viPrintf(session, cmd);
-            int i=0;
             do
             {
-                i++;
                 //讀取儀器狀態
                 viError = visa32.viScanf(session, "%t", rdstring);
             }
@@ -794,11 +791,8 @@ namespace evdeNex
             viError = visa32.viPrintf(session, "OPC?;" + cmd);
             if (viError < 0) return viError;
 
-            int i = 0;
-
             do
             {
-                i++;
                 //continiousely read the feedback command until the request OPC? is finished 
                 //then the vi will be Timeout and quit from the do while loop.
                 viError = visa32.viScanf(session, "%t", rdstring);
@@ -818,10 +812,8 @@ namespace evdeNex
             //send the cmd followed by a Done? to identify the complish of the command
             viError = visa32.viPrintf(session, cmd+" Done?\n");
             if (viError < 0) return viError;
-            int i = 0;
             do
             {
-                i++;
                 //continiousely read the feedback command until the request Done? is finished 
                 //then the vi will be Timeout and quit from the do while loop.
                 viError = visa32.viScanf(session, "%t", rdstring);

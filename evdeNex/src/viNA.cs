@@ -172,7 +172,6 @@ namespace evdeNex
 
         public int ParmSelect()
         {
-            int _index = 0;
             switch (this.NaModel)
             {
                 case NaModel.PNA:
@@ -183,7 +182,7 @@ namespace evdeNex
                     // comma-separated field can be sent as the measurement name to select.
                     buff = buff.Replace("\\", String.Empty);
                     buff = buff.Replace("\"", String.Empty);
-                    return this.instr.Write("CALCulate:PARameter:SELect " + buff.Split(',')[_index]);
+                    return this.instr.Write("CALCulate:PARameter:SELect " + buff.Split(',')[0]);
             }
             return ErrorCode;
         }

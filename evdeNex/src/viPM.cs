@@ -59,7 +59,7 @@ namespace evdeNex
 
             }
             // Average of zero throws DivideByZeroException.
-            pwr = (Decimal)(buff / Average);
+            pwr = buff / Average;
             // Continuous triggering is not restored when a read error returns early.
             instr.Write("Init:Cont On");
             return ErrorCode;
@@ -88,7 +88,7 @@ namespace evdeNex
                 buff = buff + Convert.ToDecimal(str, CultureInfo.InvariantCulture);
 
             }
-            pwr = (Decimal)(buff / Average);
+            pwr = buff / Average;
             instr.Write("Init2:Cont On");
             return this.ErrorCode;
         }

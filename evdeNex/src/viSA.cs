@@ -120,7 +120,7 @@ namespace evdeNex
                 return instr.Write("POW:ATT:Auto ON");
             }
             this.AttAuto = false;
-            return instr.Write("POW:ATT " + att.ToString());
+            return instr.Write("POW:ATT " + att);
         }
 
 
