@@ -52,7 +52,7 @@ namespace RalvaVex
         private static extern int CloseHandel(IntPtr Handel);
 
         [DllImport("declcftusb3.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-        private static extern int ReadReg(IntPtr Handel, byte address, ref UInt32 rstms);
+        private static extern int ReadReg(IntPtr Handel, byte address, ref UInt32 data);
         [DllImport("declcftusb3.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
         private static extern int WriteReg(IntPtr Handel, byte address, UInt32 data);
 
@@ -280,8 +280,8 @@ namespace RalvaVex
 
         Boolean ReadReg(Int32 i)
         {
-            UInt32 addr = 0;
-            if (ReadReg(Handel, (byte)i, ref addr) != 1)
+            UInt32 value = 0;
+            if (ReadReg(Handel, (byte)i, ref value) != 1)
             {
                 MessageBox.Show("Unable To Read Register at " + i.ToString(), "USB Device Fail", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
@@ -289,7 +289,7 @@ namespace RalvaVex
             }
             else
             {
-                Register[i] = addr;
+                Register[i] = value;
                 return true;
             }
 
@@ -541,7 +541,7 @@ namespace RalvaVex
                 // The source offset is address64_inx * 64, so address64 is in 64-byte units and
                 // also indexes into data. The call passes 0, so the data starts at the beginning
                 // of the array.
-                Array.Copy(data, (int)((address64_inx) * 64), temp, 0, (int)(temp.Length));
+                Array.Copy(data, (int)((address64_inx) * 64), temp, 0, temp.Length);
                 // The device address is in 8-byte units here, so a 64-byte block is eight units.
                 // Blocks go out in chunks of MaxLen64 (128 × 64 = 8192 bytes).
                 if (!SWriteDDR((UInt32)(address64_inx*8), temp, count64*64))
@@ -2194,13 +2194,13 @@ namespace RalvaVex
 
                 temp = BitConverter.GetBytes(iwave_data[n]);
                 // Each sample is stored as four byte-valued entries, not two 16-bit values.
-                ar.Add((short)(temp[0]));
-                ar.Add((short)(temp[1]));
+                ar.Add(temp[0]);
+                ar.Add(temp[1]);
 
                 temp = BitConverter.GetBytes(qwave_data[n]);
 
-                ar.Add((short)(temp[0]));
-                ar.Add((short)(temp[1]));
+                ar.Add(temp[0]);
+                ar.Add(temp[1]);
 
             }
 
