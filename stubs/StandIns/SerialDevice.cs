@@ -1,7 +1,8 @@
 // Stand-in for the USB serial device that valvaVel finds (a device): socat makes a
 // pseudo-terminal, linked as a free /dev/ttyACM<n> port, that answers each line with the line
-// itself, sent in two pieces 50 ms apart (the text, then its line end). The registry entry that Windows would write for USB VID 2047 / PID 00a1 is written
-// through Mono's registry (MONO_REGISTRY_PATH chooses its folder) and removed on Dispose.
+// itself, sent in two pieces 50 ms apart (the text, then its line end). The registry entry that
+// Windows would write for USB VID 2047 / PID 00a1 is written through Mono's registry
+// (MONO_REGISTRY_PATH chooses its folder) and removed on Dispose.
 // The process that opens the port needs libptyshim.so in LD_PRELOAD (see ptyshim.c).
 using System;
 using System.Diagnostics;
